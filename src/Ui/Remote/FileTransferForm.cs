@@ -441,7 +441,7 @@ internal sealed class FileTransferForm : Form
     private static async Task<string> HesaplaAsync(string path)
     {
         // FileShare.Read lets other readers keep the file open while it is hashed.
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream);
         // Produces 64 uppercase hexadecimal characters.
         return Convert.ToHexString(hash);
