@@ -10,6 +10,8 @@ public sealed partial class ViewerClient
 
     public event Action<bool, string>? RunResultReceived;
 
+    private partial bool HandleFiles(byte type, byte[] payload) => false;
+
     public Task<string> GetRemoteFolderAsync(RemoteFolder folder, CancellationToken ct) => throw new NotImplementedException("#4");
     public Task<ListResult> ListAsync(string path, CancellationToken ct) => throw new NotImplementedException("#4");
     public Task UploadAsync(string localPath, string remotePath, IProgress<long>? progress, CancellationToken ct) => throw new NotImplementedException("#4");

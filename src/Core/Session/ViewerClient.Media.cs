@@ -15,6 +15,8 @@ public sealed partial class ViewerClient
     public event Action<byte[]>? VideoReceived;
     public event Action<bool>? VideoStateReceived;
 
+    private partial bool HandleMedia(byte type, byte[] payload) => false;
+
     public void SendChat(string text) => throw new NotImplementedException("#5");
     public void SendClipboard(string text) => throw new NotImplementedException("#5");
     public void SendClipboardImage(byte[] png) => throw new NotImplementedException("#5");

@@ -1,0 +1,6 @@
+namespace RemoteDesktop.Core.App;
+
+public sealed partial class SupportHost
+{
+    private partial bool HandleFiles(Viewer viewer, byte type, byte[] payload) => false;
+}

@@ -1,0 +1,6 @@
+namespace RemoteDesktop.Core.App;
+
+public sealed partial class SupportHost
+{
+    private partial bool HandleRecording(Viewer viewer, byte type, byte[] payload) => false;
+}

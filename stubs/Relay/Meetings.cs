@@ -1,0 +1,8 @@
+using RemoteDesktop.Core.Transport;
+
+namespace DeskWarp.Relay;
+
+internal sealed partial class RelayServer
+{
+    private partial Task ServeMeetingAsync(FrameLink link, byte type, byte[] payload) => Task.CompletedTask;
+}

@@ -1,0 +1,34 @@
+extern alias relay;
+using System.Net;
+using System.Net.Sockets;
+
+namespace DeskWarp.Tests;
+
+/// <summary>A support server stand-in on a free loopback port, for tests that cross machines.</summary>
+public sealed class RelayFixture
+{
+    public RelayFixture() : this([]) { }
+
+    public RelayFixture(params string[] settings)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new relay::DeskWarp.Relay.RelayServer { Port = port };
+        for (var i = 0; i + 1 < settings.Length; i += 2)
+            server.Settings[settings[i]] = settings[i + 1];
+        _ = Task.Run(server.RunAsync);
+        Url = "127.0.0.1:" + port;
+        Server = server;
+        for (var i = 0; i < 50; i++)
+        {
+            try { using var c = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { Thread.Sleep(50); }
+        }
+    }
+
+    public string Url { get; }
+
+    internal relay::DeskWarp.Relay.RelayServer Server { get; }
+}
