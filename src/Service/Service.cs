@@ -29,11 +29,36 @@ internal static class Installer
     public static void Uninstall() => throw new NotImplementedException("#7");
 }
 
+/// <summary>The installed service as this process sees it; none of these throws.</summary>
 internal static class ServiceIdentity
 {
-    public static bool IsInstalled() => throw new NotImplementedException("#7");
-    public static bool IsRunning() => throw new NotImplementedException("#7");
-    public static AppConfig? TryRead() => throw new NotImplementedException("#7");
+    public static bool IsInstalled()
+    {
+        try { return ServiceManager.Installed; }
+        catch { return false; }
+    }
+
+    public static bool IsRunning()
+    {
+        try { return ServiceManager.Status == ServiceControllerStatus.Running; }
+        catch { return false; }
+    }
+
+    /// <summary>The machine settings the service runs with; null when they cannot be read (not elevated).</summary>
+    public static AppConfig? TryRead()
+    {
+        try
+        {
+            if (!Installer.IsElevated)
+                return null;
+            var config = AppConfig.Load(AppConfig.MachinePath);
+            return config.IsConfigured ? config : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
 }
 
 internal static class ServiceControl

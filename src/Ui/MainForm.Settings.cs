@@ -44,6 +44,9 @@ internal sealed partial class MainForm
                 return;
             }
             Texts.Use(_config.Language);
+            _host?.Dispose();
+            _host = null;
+            StartPortableHost();
             BuildTabs();
             MessageBox.Show(this, Texts.SettingsSaved, "DeskWarp", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };

@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using RemoteDesktop.App.Service;
 using RemoteDesktop.App.Ui.Remote;
+using RemoteDesktop.Core.App;
 using RemoteDesktop.Core.Config;
 using RemoteDesktop.Core.Session;
 using RemoteDesktop.Core.Ui;
@@ -7,6 +10,38 @@ namespace RemoteDesktop.App.Ui;
 
 internal sealed partial class MainForm
 {
+    private SupportHost? _host;
+
+    /// <summary>Without an installed service this copy serves viewers itself, as a portable copy.</summary>
+    private void StartPortableHost()
+    {
+        if (_host is not null || ServiceIdentity.IsInstalled() || _config.RelayUrl.Trim().Length == 0)
+            return;
+        LocalIdentity();
+        _host = new SupportHost(_config, permanentInstall: false, Installer.IsElevated)
+        {
+            Restart = () => Relaunch(elevated: false),
+            Elevate = () => Relaunch(elevated: true)
+        };
+    }
+
+    /// <summary>Starts a copy that takes over this machine's ID ("/yetki"), then closes this one.</summary>
+    private string? Relaunch(bool elevated)
+    {
+        var mode = $"/yetki {Environment.ProcessId} \"{Handover.Write(_config.SessionId, _config.Password)}\"";
+        try
+        {
+            if (elevated ? !Installer.RelaunchElevated(mode) : Process.Start(Environment.ProcessPath!, mode) is null)
+                return Texts.RestartUnavailable;
+        }
+        catch (Exception ex)
+        {
+            return ex.Message;
+        }
+        Task.Delay(500).ContinueWith(_ => Ui(Close));
+        return null;
+    }
+
     private TabPage BuildSupportTab()
     {
         var page = Page(Texts.MainSupportTab);
@@ -37,7 +72,7 @@ internal sealed partial class MainForm
     private (string Id, string Password) LocalIdentity()
     {
         if (Handover.SessionId is { } handedId)
-            return (handedId, Handover.Password!);
+            (_config.SessionId, _config.Password) = (handedId, Handover.Password!);
         if (!Credentials.IsValidSessionId(_config.SessionId) || _config.Password.Length == 0)
         {
             _config.SessionId = Credentials.NewSessionId();
@@ -55,6 +90,8 @@ internal sealed partial class MainForm
         {
             var client = await ViewerClient.ConnectAsync(_config.RelayUrl, id, password, CancellationToken.None);
             var remote = new RemoteForm(client, id, _operatorName, _config);
+            remote.RestartPending += (sessionId, _) => Task.Delay(3000).ContinueWith(_ => Ui(() => _ = ConnectAsync(sessionId, password)));
+            remote.RecordingFinished += (path, size) => MessageBox.Show(this, Texts.RecordingSaved(path, size), "DeskWarp");
             remote.Show();
         }
         catch (Exception ex)

@@ -26,6 +26,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(_tabs);
         BuildTabs();
         _signal = SingleInstance.Listen(() => Ui(BringForward));
+        StartPortableHost();
     }
 
     /// <summary>Builds (or, after a language change, rebuilds) every tab with the current texts.</summary>
@@ -57,6 +58,7 @@ internal sealed partial class MainForm : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         _signal?.Dispose();
+        _host?.Dispose();
         base.OnFormClosed(e);
     }
 

@@ -11,6 +11,7 @@ public sealed class SessionRecorder : IDisposable
     public long Bytes => throw new NotImplementedException("#6");
     public string Path => throw new NotImplementedException("#6");
     public void WriteEvent(string text) => throw new NotImplementedException("#6");
+    internal void Write(byte type, byte[] payload) => throw new NotImplementedException("#6");
     public void Dispose() => throw new NotImplementedException("#6");
 }
 
