@@ -32,3 +32,14 @@ public sealed class RelayFixture
 
     internal relay::DeskWarp.Relay.RelayServer Server { get; }
 }
+
+public static class TaskTimeout
+{
+    /// <summary>The task's result, or a TimeoutException after the given seconds.</summary>
+    public static async Task<T> Within<T>(this Task<T> task, int seconds = 20)
+    {
+        if (await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(seconds))) != task)
+            throw new TimeoutException();
+        return await task;
+    }
+}
