@@ -31,6 +31,7 @@ public class MeetingRecordingTests
         var half = MeetingRecorder.SampleRate / 2;
         recorder.AddLocal(new short[half]);
         recorder.AddRemote(1, new short[half]);
+        var elapsed = (uint)(recorder.Elapsed.TotalSeconds * MeetingRecorder.SampleRate);
         recorder.Stop();
 
         var file = File.ReadAllBytes(path);
@@ -39,6 +40,6 @@ public class MeetingRecordingTests
         Assert.Equal(file.Length, moov + (int)U32(file, moov));
         Assert.True(Find(file, "jpeg", moov) > 0);
         var samples = U32(file, Find(file, "stsz", Find(file, "sowt", moov)) + 16);
-        Assert.InRange(samples, (uint)half, (uint)half * 3 / 2);
+        Assert.InRange(samples, (uint)half, (uint)half + elapsed);
     }
 }
