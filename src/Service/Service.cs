@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.ServiceProcess;
 using System.Security.Principal;
 using RemoteDesktop.Core.Config;
@@ -24,9 +26,40 @@ internal static class Installer
         }
     }
 
-    public static bool RelaunchElevated(string mode) => throw new NotImplementedException("#7");
-    public static InstallResult Install(string relayUrl) => throw new NotImplementedException("#7");
-    public static void Uninstall() => throw new NotImplementedException("#7");
+    /// <summary>Starts this program elevated with the mode as its arguments, without waiting; false when it fails or is refused.</summary>
+    public static bool RelaunchElevated(string mode)
+    {
+        try
+        {
+            using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, mode) { Verb = "runas", UseShellExecute = true });
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Writes the machine settings with a new ID and password, then registers and (re)starts the service.</summary>
+    public static InstallResult Install(string relayUrl)
+    {
+        var config = AppConfig.Load(AppConfig.MachinePath);
+        config.RelayUrl = relayUrl.Trim();
+        config.SessionId = Credentials.NewSessionId();
+        config.Password = Credentials.NewPassword();
+        ServiceControl.StopIfRunning();
+        config.Save(AppConfig.MachinePath);
+        ServiceManager.Register();
+        ServiceControl.Start();
+        return new(config.SessionId, config.Password);
+    }
+
+    public static void Uninstall()
+    {
+        ServiceControl.StopIfRunning();
+        ServiceManager.Delete();
+        File.Delete(AppConfig.MachinePath);
+    }
 }
 
 /// <summary>The installed service as this process sees it; none of these throws.</summary>
@@ -61,15 +94,23 @@ internal static class ServiceIdentity
     }
 }
 
+/// <summary>Service commands; they throw when the service manager refuses.</summary>
 internal static class ServiceControl
 {
-    public static void Start() => throw new NotImplementedException("#7");
-    public static void StopIfRunning() => throw new NotImplementedException("#7");
-    public static void Restart() => throw new NotImplementedException("#7");
-    public static ServiceControllerStatus GetStatus() => throw new NotImplementedException("#7");
-}
+    public static void Start() => ServiceManager.Start();
 
-internal static class SupportService
-{
-    public static void RunAsService() => throw new NotImplementedException("#7");
+    public static void StopIfRunning()
+    {
+        if (ServiceIdentity.IsRunning())
+            ServiceManager.Stop();
+    }
+
+    public static void Restart()
+    {
+        StopIfRunning();
+        Start();
+    }
+
+    public static ServiceControllerStatus GetStatus() =>
+        ServiceIdentity.IsRunning() ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
 }

@@ -45,7 +45,16 @@ internal sealed partial class MainForm
     private TabPage BuildSupportTab()
     {
         var page = Page(Texts.MainSupportTab);
-        var (id, password) = LocalIdentity();
+        // With the service installed this computer is reached under the service's identity.
+        var service = ServiceState.Detect();
+        var (id, password) = service.Mode switch
+        {
+            ServiceMode.None => LocalIdentity(),
+            ServiceMode.Readable => (service.Config!.SessionId, service.Config.Password),
+            _ => ("", "")
+        };
+        _tray.SetSessionId(id);
+        _tray.SetStatus(service.Mode == ServiceMode.None ? Texts.Ready : TrayContext.Describe(service));
         var partner = Box(380, 56, 220);
         var partnerPassword = Box(380, 110, 220);
         partnerPassword.UseSystemPasswordChar = true;
@@ -64,6 +73,8 @@ internal sealed partial class MainForm
             new Label { Text = password, Font = UiTheme.BodyBold, AutoSize = true, Location = new Point(16, 130) },
             Caption(Texts.MainPartnerId, 380, 36), partner,
             Caption(Texts.Password, 380, 90), partnerPassword, connect]);
+        if (service.Mode == ServiceMode.NeedsElevation)
+            page.Controls.Add(new Label { Text = Texts.ServiceNeedsElevation, MaximumSize = new Size(340, 0), AutoSize = true, Location = new Point(16, 76) });
         return page;
     }
 

@@ -9,6 +9,7 @@ internal sealed partial class MainForm : Form
     private readonly AppConfig _config;
     private readonly TabControl _tabs = new() { Dock = DockStyle.Fill, DrawMode = TabDrawMode.OwnerDrawFixed, ItemSize = new Size(120, 30), SizeMode = TabSizeMode.Fixed };
     private readonly IDisposable? _signal;
+    private readonly TrayIcon _tray = new(TrayMode.Window);
 
     public MainForm(AppConfig config)
     {
@@ -26,6 +27,8 @@ internal sealed partial class MainForm : Form
         Controls.Add(_tabs);
         BuildTabs();
         _signal = SingleInstance.Listen(() => Ui(BringForward));
+        _tray.OpenRequested += BringForward;
+        _tray.ExitRequested += Close;
         StartPortableHost();
     }
 
@@ -58,6 +61,7 @@ internal sealed partial class MainForm : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         _signal?.Dispose();
+        _tray.Dispose();
         _host?.Dispose();
         base.OnFormClosed(e);
     }
