@@ -453,4 +453,7 @@ public static class Texts
     public static string RecordingSaved(string path, string size) => Format(path, size);
     public static string UpdateOffer(string version) => Format(version);
     public static string UpdateInstallNow => Get();
+    public static string ServiceRunning => Get();
+    public static string ServiceStopped => Get();
+    public static string ServiceNeedsElevation => Get();
 }
