@@ -1,9 +1,23 @@
-namespace RemoteDesktop.Core.Session;
+using RemoteDesktop.Core.Protocol;
 
-public sealed partial class ViewerClient
+namespace RemoteDesktop.Core.Protocol
 {
-    public SessionRecorder? Recorder { get; set; }
+    public static partial class MessageType
+    {
+        // Viewer to host: Bool, whether the operator records the session.
+        public const byte RecordingState = 110;
+    }
+}
 
-    public void RecordEvent(string text) => throw new NotImplementedException("#6");
-    public void SendRecordingState(bool on) => throw new NotImplementedException("#6");
+namespace RemoteDesktop.Core.Session
+{
+    public sealed partial class ViewerClient
+    {
+        /// <summary>While set, each screen size and frame received is written to it.</summary>
+        public SessionRecorder? Recorder { get; set; }
+
+        public void RecordEvent(string text) => Recorder?.WriteEvent(text);
+
+        public void SendRecordingState(bool on) => Send(MessageType.RecordingState, W().Bool(on).ToArray());
+    }
 }
