@@ -1216,7 +1216,7 @@ internal sealed class RemoteForm : Form
     /// bildirilir.</summary>
     private void StartRecording(AppConfig config)
     {
-        if (!config.RecordSessions)
+        if (!config.RecordSessions || _recorder is not null)
         {
             return;
         }
