@@ -456,4 +456,6 @@ public static class Texts
     public static string ServiceRunning => Get();
     public static string ServiceStopped => Get();
     public static string ServiceNeedsElevation => Get();
+    public static string HostRecordingStarted(string name) => Format(name);
+    public static string HostRecordingStopped(string name) => Format(name);
 }
