@@ -451,4 +451,9 @@ public static class Texts
     public static string RestartUnavailable => Get();
     public static string HostAlreadyElevated => Get();
     public static string RecordingSaved(string path, string size) => Format(path, size);
+    public static string MeetingPermissionMicrophone => Get();
+    public static string MeetingPermissionCamera => Get();
+    public static string MeetingPermissionScreen => Get();
+    public static string LicenseInvalid => Get();
+    public static string LicenseUnverified(string code) => Format(code);
 }
