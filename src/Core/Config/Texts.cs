@@ -458,4 +458,9 @@ public static class Texts
     public static string ServiceNeedsElevation => Get();
     public static string HostRecordingStarted(string name) => Format(name);
     public static string HostRecordingStopped(string name) => Format(name);
+    public static string MeetingPermissionMicrophone => Get();
+    public static string MeetingPermissionCamera => Get();
+    public static string MeetingPermissionScreen => Get();
+    public static string LicenseInvalid => Get();
+    public static string LicenseUnverified(string code) => Format(code);
 }
