@@ -115,7 +115,9 @@ internal sealed partial class RelayServer
                   : $"{organizer} cancelled this meeting.\n\nSubject: {subject}\nWhen: {when}")
             : (tr ? $"{organizer} sizi bir DeskWarp toplantısına davet ediyor.\n\nKonu: {subject}\nZaman: {when}\nToplantı numarası: {number}\nParola: {password}"
                   : $"{organizer} invites you to a DeskWarp meeting.\n\nSubject: {subject}\nWhen: {when}\nMeeting ID: {number}\nPassword: {password}");
-        var title = (cancel ? tr ? "İptal edildi: " : "Cancelled: " : sequence > 0 ? tr ? "Güncellendi: " : "Updated: " : tr ? "Davet: " : "Invitation: ") + subject;
+        var title = (cancel ? (tr ? "İptal edildi: " : "Cancelled: ")
+            : sequence > 0 ? (tr ? "Güncellendi: " : "Updated: ")
+            : tr ? "Davet: " : "Invitation: ") + subject;
         var rule = repeat switch
         {
             "daily" => "FREQ=DAILY",
