@@ -463,4 +463,5 @@ public static class Texts
     public static string MeetingPermissionScreen => Get();
     public static string LicenseInvalid => Get();
     public static string LicenseUnverified(string code) => Format(code);
+    public static string MainPlanCopy => Get();
 }
