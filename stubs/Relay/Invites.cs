@@ -6,15 +6,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 using RemoteDesktop.Core.Protocol;
 using RemoteDesktop.Core.Transport;
+using static RemoteDesktop.Core.Protocol.MessageType;
 
 namespace DeskWarp.Relay;
 
 /// <summary>Verification codes and tokens, reserved meeting numbers, invitations and cancellations.</summary>
 internal sealed partial class RelayServer
 {
-    // The same numbers as MessageType.Invite* in the program.
-    private const byte InviteCode = 180, InviteConfirm = 181, InviteSend = 182, InviteOk = 190, InviteFailed = 191;
-
     private readonly ConcurrentDictionary<string, string> _codes = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> _tokens = new();
     private readonly Dictionary<string, string> _reserved = new();   // meeting number -> organiser key
@@ -93,7 +91,7 @@ internal sealed partial class RelayServer
             throw new Refusal("TOKEN");
         lock (_reserved)
         {
-            if (_reserved.TryGetValue(id, out var owner) && owner != key)
+            if (_reserved.TryGetValue(id, out var owner) ? owner != key : !release && _rooms.ContainsKey(id))
                 throw new Refusal("TAKEN");
             if (release)
                 _reserved.Remove(id);

@@ -51,7 +51,12 @@ internal sealed partial class RelayServer
             var (name, version, key) = (r.Text(), r.Text(), r.Text());
             _ = (r.Text(), r.Text(), r.Text()); // the device a key is checked for
             // A planned meeting opens under the number and password it reserved.
-            var (planId, _, planPassword) = (r.Text(), r.Text(), r.Text());
+            var (planId, planKey, planPassword) = (r.Text(), r.Text(), r.Text());
+            if (planId.Length > 0 && !MayOpen(planId, planKey))
+            {
+                link.Send(MeetingRefused, new PayloadWriter().Text("RESERVED").ToArray());
+                return;
+            }
             room = new Room(planId.Length > 0 ? planId : NewNumber(), planId.Length > 0 ? planPassword : NewPassword(), Limit);
             if (!_rooms.TryAdd(room.Id, room))
             {

@@ -1,7 +1,7 @@
 namespace RemoteDesktop.Core.Protocol;
 
 /// <summary>
-/// Meeting frames (120-179). Relayed media carry the sender's slot in front of what the member sent:
+/// Meeting frames (120-179) and invitation calls (180-199). Relayed media carry the sender's slot in front of what the member sent:
 /// audio (codec byte, seq, data), video and screen (key, width, height, data), chat (text).
 /// Frames 150 and up are the organizer's and are ignored from anyone else.
 /// </summary>
@@ -41,4 +41,9 @@ public static partial class MessageType
     public const byte MeetingRecording = 157;
     public const byte MeetingMuteOnEntry = 158;
     public const byte MeetingCaptionState = 159;
+    public const byte InviteCode = 180;
+    public const byte InviteConfirm = 181;
+    public const byte InviteSend = 182;
+    public const byte InviteOk = 190;
+    public const byte InviteFailed = 191;
 }
