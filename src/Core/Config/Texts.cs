@@ -451,4 +451,8 @@ public static class Texts
     public static string RestartUnavailable => Get();
     public static string HostAlreadyElevated => Get();
     public static string RecordingSaved(string path, string size) => Format(path, size);
+    public static string FilesNotAllowed => Get();
+    public static string InvalidFileName(string name) => Format(name);
+    public static string RunCheckFailed => Get();
+    public static string RunStarted(string name) => Format(name);
 }
