@@ -464,4 +464,8 @@ public static class Texts
     public static string LicenseInvalid => Get();
     public static string LicenseUnverified(string code) => Format(code);
     public static string MainPlanCopy => Get();
+    public static string FilesNotAllowed => Get();
+    public static string InvalidFileName(string name) => Format(name);
+    public static string RunCheckFailed => Get();
+    public static string RunStarted(string name) => Format(name);
 }
