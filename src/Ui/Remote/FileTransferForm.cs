@@ -417,7 +417,7 @@ internal sealed class FileTransferForm : Form
             SetBusy(true);
             AppendLog(Texts.SendAndRunSending(name));
             var folder = await _client.GetRemoteFolderAsync(
-                ViewerClient.RemoteFolder.Temp, _transferCts?.Token ?? default);
+                ViewerClient.RemoteFolder.Temp, CancellationToken.None);
             var info = new FileInfo(source);
             // The SHA-256 of the local file and its length go with the run request. The run
             // request names the file only by its name, not by the temp path it was uploaded to.
