@@ -26,6 +26,7 @@ public sealed partial class SupportHost : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentDictionary<int, Viewer> _viewers = new();
     private FrameLink? _link;
+    private int _capturing;
 
     /// <summary>Restarts this program; returns null when it is under way, else the reason it cannot.</summary>
     public Func<string?>? Restart { get; set; }
@@ -231,8 +232,16 @@ public sealed partial class SupportHost : IDisposable
         {
             try
             {
-                if (viewer.Unacked < 3)
-                    SendChanges(viewer);
+                Interlocked.Increment(ref _capturing);
+                try
+                {
+                    if (viewer.Unacked < 3 && !_stop.IsCancellationRequested)
+                        SendChanges(viewer);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _capturing);
+                }
                 AdjustRate(viewer);
                 await Task.Delay(RateDelays[viewer.Level], viewer.Stop.Token);
             }
@@ -328,10 +337,14 @@ public sealed partial class SupportHost : IDisposable
         return hashes;
     }
 
+    /// <summary>Stops serving; waits briefly for a screen capture under way, which must not outlive the process.</summary>
     public void Dispose()
     {
         _stop.Cancel();
         _link?.Close();
+        foreach (var viewer in _viewers.Values)
+            viewer.Stop.Cancel();
+        SpinWait.SpinUntil(() => Volatile.Read(ref _capturing) == 0, 2000);
     }
 
     private partial bool HandleFiles(Viewer viewer, byte type, byte[] payload);
