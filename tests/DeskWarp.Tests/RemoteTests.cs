@@ -61,6 +61,31 @@ public sealed class RemoteTests : IDisposable
     }
 
     [Fact]
+    public async Task KeysTypedInTheViewerLandInTheHostsFocusedWindow()
+    {
+        var typed = new TaskCompletionSource<string>();
+        var ui = new Thread(() =>
+        {
+            var box = new TextBox();
+            var form = new Form { Controls = { box } };
+            box.TextChanged += (_, _) => { if (box.Text.Length == 2) typed.TrySetResult(box.Text); };
+            form.Shown += (_, _) => { form.Activate(); box.Focus(); };
+            Application.Run(form);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        await Task.Delay(1000);
+        var client = await ConnectAsync();
+        foreach (var vk in new ushort[] { 0x44, 0x57 })
+        {
+            client.SendKey(vk, true, false);
+            client.SendKey(vk, false, false);
+        }
+        Assert.Equal("dw", await typed.Task.Within());
+        Application.Exit();
+    }
+
+    [Fact]
     public async Task WrongPasswordAndUnknownIdAreRefusedWithTheirReason()
     {
         await (await ConnectAsync()).DisconnectAsync();
