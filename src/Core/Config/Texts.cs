@@ -451,4 +451,7 @@ public static class Texts
     public static string RestartUnavailable => Get();
     public static string HostAlreadyElevated => Get();
     public static string RecordingSaved(string path, string size) => Format(path, size);
+    public static string MeetingCameraFailed(string message) => Format(message);
+    public static string MeetingShareWindowClosed => Get();
+    public static string MeetingShareBar(string name) => Format(name);
 }
