@@ -454,4 +454,9 @@ public static class Texts
     public static string MeetingCameraFailed(string message) => Format(message);
     public static string MeetingShareWindowClosed => Get();
     public static string MeetingShareBar(string name) => Format(name);
+    public static string MeetingPermissionMicrophone => Get();
+    public static string MeetingPermissionCamera => Get();
+    public static string MeetingPermissionScreen => Get();
+    public static string LicenseInvalid => Get();
+    public static string LicenseUnverified(string code) => Format(code);
 }
