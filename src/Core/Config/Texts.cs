@@ -458,6 +458,9 @@ public static class Texts
     public static string ServiceNeedsElevation => Get();
     public static string HostRecordingStarted(string name) => Format(name);
     public static string HostRecordingStopped(string name) => Format(name);
+    public static string MeetingCameraFailed(string message) => Format(message);
+    public static string MeetingShareWindowClosed => Get();
+    public static string MeetingShareBar(string name) => Format(name);
     public static string MeetingPermissionMicrophone => Get();
     public static string MeetingPermissionCamera => Get();
     public static string MeetingPermissionScreen => Get();
