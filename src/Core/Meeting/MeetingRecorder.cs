@@ -15,7 +15,7 @@ public sealed record RecordingPerson(int Slot, string Name, bool Camera, bool Mi
 /// </summary>
 public sealed class MeetingRecorder
 {
-    public const int SampleRate = 16000;
+    public const int SampleRate = MeetingAudio.SampleRate;
     private const int Beat = 100;
     private const int AudioLag = SampleRate / 4;
 
