@@ -22,6 +22,7 @@ internal sealed class AgentContext : ApplicationContext
             Task.Delay(500).ContinueWith(_ => _host.Ui(ExitThread));
             return null;
         };
+        Ui.Chat.HostMedia.Attach(_host);
     }
 
     protected override void ExitThreadCore()

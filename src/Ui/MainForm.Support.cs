@@ -23,6 +23,7 @@ internal sealed partial class MainForm
             Restart = () => Relaunch(elevated: false),
             Elevate = () => Relaunch(elevated: true)
         };
+        Chat.HostMedia.Attach(_host);
     }
 
     /// <summary>Starts a copy that takes over this machine's ID ("/yetki"), then closes this one.</summary>

@@ -27,6 +27,7 @@ internal sealed partial class MainForm : Form
         BuildTabs();
         _signal = SingleInstance.Listen(() => Ui(BringForward));
         StartPortableHost();
+        Remote.RemoteForm.CleanupClipboardTemp();
     }
 
     /// <summary>Builds (or, after a language change, rebuilds) every tab with the current texts.</summary>

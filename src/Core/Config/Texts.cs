@@ -451,4 +451,6 @@ public static class Texts
     public static string RestartUnavailable => Get();
     public static string HostAlreadyElevated => Get();
     public static string RecordingSaved(string path, string size) => Format(path, size);
+    public static string ChatYou => Get();
+    public static string PeerMicOn => Get();
 }
