@@ -54,16 +54,15 @@ internal sealed class HostMedia
     {
         if (_window is null)
         {
-            _window = new ChatForm(title);
-            _window.SendRequested += _host.SendChat;
-            _voice = new VoiceController(_window, _host.SendVoice, _host.SendVoiceState, _host.Ui, () => null);
-            var window = _window;
+            var window = _window = new ChatForm(title);
+            window.SendRequested += _host.SendChat;
+            _voice = new VoiceController(window, _host.SendVoice, _host.SendVoiceState, _host.Ui, () => null);
             _video = new VideoController(_host.SendVideo, _host.SendVideoState, message =>
             {
                 window.ResetCamera();
                 window.AppendSystem(message);
             });
-            _window.CameraToggled += _video.Enable;
+            window.CameraToggled += _video.Enable;
         }
         if (!_window.Visible)
             _window.Show();
