@@ -31,6 +31,7 @@ internal sealed partial class MainForm : Form
         _tray.ExitRequested += Close;
         StartPortableHost();
         StartUpdateChecks();
+        Remote.RemoteForm.CleanupClipboardTemp();
     }
 
     /// <summary>Builds (or, after a language change, rebuilds) every tab with the current texts.</summary>

@@ -471,4 +471,6 @@ public static class Texts
     public static string InvalidFileName(string name) => Format(name);
     public static string RunCheckFailed => Get();
     public static string RunStarted(string name) => Format(name);
+    public static string ChatYou => Get();
+    public static string PeerMicOn => Get();
 }
