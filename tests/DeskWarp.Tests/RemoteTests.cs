@@ -64,10 +64,11 @@ public sealed class RemoteTests : IDisposable
     public async Task KeysTypedInTheViewerLandInTheHostsFocusedWindow()
     {
         var typed = new TaskCompletionSource<string>();
+        var form = new Form();
         var ui = new Thread(() =>
         {
             var box = new TextBox();
-            var form = new Form { Controls = { box } };
+            form.Controls.Add(box);
             box.TextChanged += (_, _) => { if (box.Text.Length == 2) typed.TrySetResult(box.Text); };
             form.Shown += (_, _) => { form.Activate(); box.Focus(); };
             Application.Run(form);
@@ -82,7 +83,7 @@ public sealed class RemoteTests : IDisposable
             client.SendKey(vk, false, false);
         }
         Assert.Equal("dw", await typed.Task.Within());
-        Application.Exit();
+        form.Invoke(new Action(form.Close));
     }
 
     [Fact]
