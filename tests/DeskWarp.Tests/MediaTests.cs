@@ -68,21 +68,12 @@ public class MediaTests
         var speaker = Path.Combine(Path.GetTempPath(), "dw-speaker-" + Guid.NewGuid().ToString("N") + ".wav");
         Environment.SetEnvironmentVariable("DESKWARP_SPEAKER_WAV", speaker);
         var config = Config();
-        SupportHost? host = null;
-        Control? ui = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        var host = TestUi.Run(() =>
         {
-            ui = new Control();
-            _ = ui.Handle;
-            host = new SupportHost(config, permanentInstall: false, elevated: false);
-            HostMedia.Attach(host);
-            ready.Set();
-            Application.Run();
+            var created = new SupportHost(config, permanentInstall: false, elevated: false);
+            HostMedia.Attach(created);
+            return created;
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
         try
         {
             var client = await ViewerAsync(config);
@@ -90,21 +81,21 @@ public class MediaTests
             client.ClipboardReceived += copied.Add;
 
             client.SendChat("merhaba");
-            await Until(() => (bool)ui!.Invoke(() => Application.OpenForms.OfType<ChatForm>().Any(f => f.Visible)));
+            await Until(() => TestUi.Run(() => Application.OpenForms.OfType<ChatForm>().Any(f => f.Visible)));
 
             client.SendClipboard("operatörden");
-            await Until(() => (string)ui!.Invoke(() => Clipboard.GetText()) == "operatörden");
+            await Until(() => TestUi.Run(() => Clipboard.GetText()) == "operatörden");
             await Task.Delay(1200);
-            ui!.Invoke(() => Clipboard.SetText("müşteriden"));
+            TestUi.Run(() => Clipboard.SetText("müşteriden"));
             await Until(() => copied.Count > 0);
             Assert.Equal(["müşteriden"], copied);
 
             var png = Png(Color.Red);
             client.SendClipboardImage(png);
-            await Until(() => ui!.Invoke(() => Clipboard.GetData("PNG")) is MemoryStream m && m.ToArray().SequenceEqual(png));
+            await Until(() => TestUi.Run(() => Clipboard.GetData("PNG")) is MemoryStream m && m.ToArray().SequenceEqual(png));
             var image = Next<byte[]>(f => client.ClipboardImageReceived += f);
             var blue = Png(Color.Blue);
-            ui!.Invoke(() => Clipboard.SetDataObject(new DataObject("PNG", new MemoryStream(blue)), true));
+            TestUi.Run(() => Clipboard.SetDataObject(new DataObject("PNG", new MemoryStream(blue)), true));
             Assert.Equal(blue, await image);
 
             client.SendVoiceState(true);
@@ -117,25 +108,21 @@ public class MediaTests
             Assert.Equal(44 + 6400, wav.Length);
             Assert.Equal(packet, wav.Skip(wav.Length - 640));
 
-            var state = Next<bool>(f => host!.VideoStateReceived += f);
-            var frame = Next<byte[]>(f => host!.VideoReceived += f);
+            var state = Next<bool>(f => host.VideoStateReceived += f);
+            var frame = Next<byte[]>(f => host.VideoReceived += f);
             var video = new VideoController(client.SendVideo, client.SendVideoState, _ => { });
             video.Enable(true);
             Assert.True(await state);
             using (var picture = Image.FromStream(new MemoryStream(await frame)))
                 Assert.Equal(new Size(640, 360), picture.Size);
-            var off = Next<bool>(f => host!.VideoStateReceived += f);
+            var off = Next<bool>(f => host.VideoStateReceived += f);
             video.Enable(false);
             Assert.False(await off);
             video.Dispose();
         }
         finally
         {
-            ui!.Invoke(() =>
-            {
-                host!.Dispose();
-                Application.ExitThread();
-            });
+            TestUi.Run(host.Dispose);
             Environment.SetEnvironmentVariable("DESKWARP_SPEAKER_WAV", null);
         }
     }

@@ -102,10 +102,13 @@ public class MeetingMediaTests
     [Fact]
     public void ASharedWindowIsSentFromAKeyFrame_AndItsClosingStopsTheShare()
     {
-        using var form = new Form { Text = "dw-share-" + Guid.NewGuid().ToString("N"), StartPosition = FormStartPosition.Manual,
+        var form = TestUi.Run(() =>
+        {
+            var window = new Form { Text = "dw-share-" + Guid.NewGuid().ToString("N"), StartPosition = FormStartPosition.Manual,
                                     Bounds = new Rectangle(10, 10, 300, 200) };
-        form.Show();
-        Application.DoEvents();
+            window.Show();
+            return window;
+        });
         Thread.Sleep(300);
         var target = Assert.Single(ShareCapture.Targets().OfType<ShareTarget.Window>(), t => t.Name == form.Text);
 
@@ -121,8 +124,7 @@ public class MeetingMediaTests
         Assert.True(frames.TryTake(out var asked, 5000));
         Assert.True(asked.Key);
 
-        form.Close();
-        Application.DoEvents();
+        TestUi.Run(form.Close);
         Assert.True(stopped.TryTake(out var reason, 5000));
         Assert.Equal(Texts.MeetingShareWindowClosed, reason);
     }

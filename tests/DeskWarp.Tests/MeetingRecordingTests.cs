@@ -26,13 +26,13 @@ public class MeetingRecordingTests
         using (var camera = new Bitmap(64, 36))
             canvas.SetCamera(0, camera);
 
-        var recorder = MeetingRecorder.Start(path, canvas);
+        var recorder = TestUi.Run(() => MeetingRecorder.Start(path, canvas));
         Assert.False(File.Exists(path));
         var half = MeetingRecorder.SampleRate / 2;
         recorder.AddLocal(new short[half]);
         recorder.AddRemote(1, new short[half]);
         var elapsed = (uint)(recorder.Elapsed.TotalSeconds * MeetingRecorder.SampleRate);
-        recorder.Stop();
+        TestUi.Run(recorder.Stop);
 
         var file = File.ReadAllBytes(path);
         Assert.Equal("ftyp", Encoding.ASCII.GetString(file, 4, 4));

@@ -40,15 +40,15 @@ public sealed class RecordingTests : IDisposable
             Assert.Equal(header, reader.Header);
             Assert.Equal(new byte[] { 10, 11, 200 }, reader.Read().Select(r => r.Type));
         }
-        using var player = new RecordingPlayer();
-        Assert.Null(player.Load(path));
+        using var player = TestUi.Run(() => new RecordingPlayer());
+        Assert.Null(TestUi.Run(() => player.Load(path)));
         Assert.EndsWith("80×60", player.Summary);
 
         // Header 37 bytes, size record 17, then the frame record cut 3 bytes short.
         File.WriteAllBytes(path, File.ReadAllBytes(path).Take(60 + frame.Length).ToArray());
-        Assert.Equal(Texts.RecordingEmpty, player.Load(path));
+        Assert.Equal(Texts.RecordingEmpty, TestUi.Run(() => player.Load(path)));
         File.WriteAllText(path, "DWRS değil");
-        Assert.Equal(Texts.RecordingUnreadable, player.Load(path));
+        Assert.Equal(Texts.RecordingUnreadable, TestUi.Run(() => player.Load(path)));
     }
 
     [Fact]

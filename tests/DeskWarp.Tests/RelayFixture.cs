@@ -43,3 +43,33 @@ public static class TaskTimeout
         return await task;
     }
 }
+
+/// <summary>
+/// One window thread for the whole test run: Mono's Windows Forms serves a single GUI thread well,
+/// so tests that need windows or a synchronization context all run their window work here.
+/// </summary>
+public static class TestUi
+{
+    private static readonly Control Control = Start();
+
+    private static Control Start()
+    {
+        Control? control = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    }
+
+    public static T Run<T>(Func<T> work) => (T)Control.Invoke(work);
+
+    public static void Run(Action work) => Control.Invoke(work);
+}

@@ -6,7 +6,9 @@ using RemoteDesktop.Core.Session;
 
 namespace DeskWarp.Tests;
 
-/// <summary>A host registered on the support server stand-in and a viewer connecting to it.</summary>
+/// <summary>A host registered on the support server stand-in and a viewer connecting to it. The
+/// pointer and keys go to the shared display, so these run apart from other tests that use it.</summary>
+[Collection("Static")]
 public sealed class RemoteTests : IDisposable
 {
     private readonly RelayFixture _relay = new();
@@ -61,29 +63,32 @@ public sealed class RemoteTests : IDisposable
     }
 
     [Fact]
-    public async Task KeysTypedInTheViewerLandInTheHostsFocusedWindow()
+    public async Task AClickAndKeysFromTheViewerLandInTheHostsWindow()
     {
         var typed = new TaskCompletionSource<string>();
-        var form = new Form();
-        var ui = new Thread(() =>
+        var form = TestUi.Run(() =>
         {
-            var box = new TextBox();
-            form.Controls.Add(box);
+            var window = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(300, 300, 300, 120), TopMost = true };
+            var box = new TextBox { Dock = DockStyle.Fill, Multiline = true };
+            window.Controls.Add(box);
             box.TextChanged += (_, _) => { if (box.Text.Length == 2) typed.TrySetResult(box.Text); };
-            form.Shown += (_, _) => { form.Activate(); box.Focus(); };
-            Application.Run(form);
+            window.Show();
+            window.Activate();
+            box.Focus();
+            return window;
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        await Task.Delay(1000);
         var client = await ConnectAsync();
+        client.SendMouse(MouseAction.Move, MouseButton.Left, new Point(450, 360));
+        client.SendMouse(MouseAction.Down, MouseButton.Left, new Point(450, 360));
+        client.SendMouse(MouseAction.Up, MouseButton.Left, new Point(450, 360));
+        await Task.Delay(500);
         foreach (var vk in new ushort[] { 0x44, 0x57 })
         {
             client.SendKey(vk, true, false);
             client.SendKey(vk, false, false);
         }
         Assert.Equal("dw", await typed.Task.Within());
-        form.Invoke(new Action(form.Close));
+        TestUi.Run(form.Close);
     }
 
     [Fact]
