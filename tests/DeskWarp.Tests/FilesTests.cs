@@ -13,16 +13,9 @@ public class FilesTests
         var relay = new RelayFixture();
         var config = new AppConfig { RelayUrl = relay.Url, SessionId = Credentials.NewSessionId(), Password = Credentials.NewPassword() };
         var host = await Task.Run(() => new SupportHost(config, permanentInstall: false, elevated: false));
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                var client = await ViewerClient.ConnectAsync(relay.Url, config.SessionId, config.Password, CancellationToken.None);
-                _ = client.RunAsync(CancellationToken.None);
-                return (host, client, config);
-            }
-            catch (IOException) when (i < 50) { await Task.Delay(100); }
-        }
+        var client = await RelayFixture.ViewerAsync(config);
+        _ = client.RunAsync(CancellationToken.None);
+        return (host, client, config);
     }
 
     private static async Task Until(Func<bool> done)

@@ -11,17 +11,10 @@ public class MediaTests
 {
     private static async Task<ViewerClient> ViewerAsync(AppConfig config)
     {
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                var client = await ViewerClient.ConnectAsync(config.RelayUrl, config.SessionId, config.Password, CancellationToken.None);
-                _ = client.RunAsync(CancellationToken.None);
-                client.SendIdentity("Ayşe");
-                return client;
-            }
-            catch (IOException) when (i < 50) { await Task.Delay(100); }
-        }
+        var client = await RelayFixture.ViewerAsync(config);
+        _ = client.RunAsync(CancellationToken.None);
+        client.SendIdentity("Ayşe");
+        return client;
     }
 
     private static AppConfig Config() =>

@@ -57,12 +57,7 @@ public sealed class RecordingTests : IDisposable
         var relay = new RelayFixture();
         var config = new AppConfig { RelayUrl = relay.Url, SessionId = Credentials.NewSessionId(), Password = "gizli123" };
         using var host = new SupportHost(config, permanentInstall: false, elevated: false);
-        ViewerClient? client = null;
-        for (var attempt = 0; client is null; attempt++)
-        {
-            try { client = await ViewerClient.ConnectAsync(relay.Url, config.SessionId, config.Password, CancellationToken.None); }
-            catch (IOException) when (attempt < 40) { await Task.Delay(100); }
-        }
+        var client = await RelayFixture.ViewerAsync(config);
         var frames = 0;
         client.FrameUpdated += _ => frames++;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));

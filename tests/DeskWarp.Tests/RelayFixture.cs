@@ -31,6 +31,16 @@ public sealed class RelayFixture
     public string Url { get; }
 
     internal relay::DeskWarp.Relay.RelayServer Server { get; }
+
+    /// <summary>Connects a viewer to the host of these settings, waiting while the host registers.</summary>
+    public static async Task<RemoteDesktop.Core.Session.ViewerClient> ViewerAsync(RemoteDesktop.Core.Config.AppConfig config)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try { return await RemoteDesktop.Core.Session.ViewerClient.ConnectAsync(config.RelayUrl, config.SessionId, config.Password, CancellationToken.None); }
+            catch (System.IO.IOException) when (attempt < 50) { await Task.Delay(100); }
+        }
+    }
 }
 
 public static class TaskTimeout

@@ -23,14 +23,9 @@ public sealed class RemoteTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    internal async Task<ViewerClient> ConnectAsync(string? password = null)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            try { return await ViewerClient.ConnectAsync(_relay.Url, _config.SessionId, password ?? _config.Password, CancellationToken.None); }
-            catch (IOException) when (attempt < 40 && password is null) { await Task.Delay(100); }
-        }
-    }
+    internal Task<ViewerClient> ConnectAsync(string? password = null) => password is null
+        ? RelayFixture.ViewerAsync(_config)
+        : ViewerClient.ConnectAsync(_relay.Url, _config.SessionId, password, CancellationToken.None);
 
     [Fact]
     public async Task ViewerSeesTheHostScreenAndDrivesItsPointer()
