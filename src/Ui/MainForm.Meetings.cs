@@ -22,7 +22,14 @@ internal sealed partial class MainForm
         var id = Box(300, 36, 180);
         var password = Box(300, 90, 180);
         var join = Place(UiTheme.SecondaryButton(Texts.MainMeetingJoin), 300, 130, 180);
-        join.Click += (_, _) => MeetingForm.Join(this, _config, new string(id.Text.Where(char.IsDigit).ToArray()), password.Text.Trim(), _operatorName);
+        join.Click += (_, _) =>
+        {
+            var meetingId = new string(id.Text.Where(char.IsDigit).ToArray());
+            if (Credentials.IsValidSessionId(meetingId))
+                MeetingForm.Join(this, _config, meetingId, password.Text.Trim(), _operatorName);
+            else
+                ShowError(Texts.MeetingErrorPassword);
+        };
 
         if (_plans is null)
         {

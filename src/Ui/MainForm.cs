@@ -38,6 +38,8 @@ internal sealed partial class MainForm : Form
     private void BuildTabs()
     {
         var selected = Math.Max(0, _tabs.SelectedIndex);
+        // Mono's TabControl reads the selected page past the end when a selected page other than the first is cleared.
+        _tabs.SelectedIndex = 0;
         _tabs.TabPages.Clear();
         _tabs.TabPages.AddRange([BuildSupportTab(), BuildMeetingsTab(), BuildRecordingsTab(), BuildSettingsTab()]);
         _tabs.SelectedIndex = Math.Min(selected, _tabs.TabCount - 1);

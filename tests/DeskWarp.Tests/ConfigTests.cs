@@ -1,4 +1,5 @@
 using System.IO;
+using RemoteDesktop.App.Ui;
 using RemoteDesktop.Core.Config;
 
 namespace DeskWarp.Tests;
@@ -32,5 +33,32 @@ public class ConfigTests
         Assert.Equal("123 456 789", Credentials.FormatSessionId("123456789"));
         Assert.False(Credentials.IsValidSessionId(""));
         Assert.False(Credentials.IsValidSessionId("12345678"));
+    }
+
+    [Fact]
+    public void SavingTwiceFromTheSettingsTabKeepsTheWindowOpen()
+    {
+        var userPath = AppConfig.UserPath;
+        AppConfig.UserPath = Path.Combine(Path.GetTempPath(), "dw-" + Guid.NewGuid().ToString("N"), "ayarlar.json");
+        try
+        {
+            var form = TestUi.Run(() => { var f = new MainForm(new AppConfig()); f.Show(); return f; });
+            for (var i = 0; i < 2; i++)
+                TestUi.Run(() =>
+                {
+                    var tabs = form.Controls.OfType<TabControl>().Single();
+                    tabs.SelectedIndex = 3;
+                    var save = tabs.SelectedTab.Controls.OfType<Button>().Single(b => b.Text == Texts.SettingsSave);
+                    save.Focus();
+                    form.BeginInvoke(() => Application.OpenForms.OfType<Form>().Last().Close());
+                    save.PerformClick();
+                });
+            Assert.True(TestUi.Run(() => form.Visible && !form.IsDisposed && File.Exists(AppConfig.UserPath)));
+            TestUi.Run(form.Close);
+        }
+        finally
+        {
+            AppConfig.UserPath = userPath;
+        }
     }
 }

@@ -448,6 +448,7 @@ public static class Texts
     public static string SettingsSaved => Get();
     public static string ConnectRefusedPassword => Get();
     public static string ConnectRefusedUnknown => Get();
+    public static string ConnectionClosedByPeer => Get();
     public static string RestartUnavailable => Get();
     public static string HostAlreadyElevated => Get();
     public static string RecordingSaved(string path, string size) => Format(path, size);

@@ -72,7 +72,7 @@ public sealed partial class ViewerClient
         }
         ct.ThrowIfCancellationRequested();
         if (!_goodbye && !ShouldReconnect)
-            throw new IOException(Texts.DropConnection);
+            throw new IOException(Texts.ConnectionClosedByPeer);
     }
 
     private bool HandleCore(byte type, byte[] payload)

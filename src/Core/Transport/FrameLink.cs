@@ -7,7 +7,7 @@ namespace RemoteDesktop.Core.Transport;
 /// One TCP connection to the support server carrying frames: a 4-byte little-endian length, a
 /// type byte and the payload. Sends are serialized and never throw once the link is gone.
 /// </summary>
-public sealed class FrameLink : IDisposable
+public sealed partial class FrameLink : IDisposable
 {
     private const int MaxFrame = 64 << 20;
     private readonly TcpClient _client;
@@ -29,37 +29,6 @@ public sealed class FrameLink : IDisposable
     public long BytesReceived { get; private set; }
 
     public bool IsOpen => !_closed;
-
-    /// <summary>Accepts "host:port", with or without a leading "tcp://".</summary>
-    public static (string Host, int Port) ParseAddress(string relayUrl)
-    {
-        var text = (relayUrl ?? "").Trim();
-        if (text.StartsWith("tcp://", StringComparison.OrdinalIgnoreCase))
-            text = text.Substring(6);
-        text = text.TrimEnd('/');
-        var colon = text.LastIndexOf(':');
-        if (colon <= 0 || !int.TryParse(text.Substring(colon + 1), out var port))
-            throw new FormatException($"host:port: {relayUrl}");
-        return (text.Substring(0, colon), port);
-    }
-
-    public static async Task<FrameLink> ConnectAsync(string relayUrl, CancellationToken ct)
-    {
-        var (host, port) = ParseAddress(relayUrl);
-        var client = new TcpClient();
-        using (ct.Register(client.Close))
-        {
-            try
-            {
-                await client.ConnectAsync(host, port).ConfigureAwait(false);
-            }
-            catch when (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-        }
-        return new FrameLink(client);
-    }
 
     public void Send(byte type, byte[] payload)
     {
