@@ -40,11 +40,14 @@ internal static class Installer
         }
     }
 
-    /// <summary>Writes the machine settings with a new ID and password, then registers and (re)starts the service.</summary>
+    /// <summary>Writes the machine settings with a new ID and password (and, when they have none, the user's
+    /// update address), then registers and (re)starts the service.</summary>
     public static InstallResult Install(string relayUrl)
     {
         var config = AppConfig.Load(AppConfig.MachinePath);
         config.RelayUrl = relayUrl.Trim();
+        if (string.IsNullOrWhiteSpace(config.UpdateUrl))
+            config.UpdateUrl = AppConfig.Load(AppConfig.UserPath).UpdateUrl;
         config.SessionId = Credentials.NewSessionId();
         config.Password = Credentials.NewPassword();
         ServiceControl.StopIfRunning();

@@ -27,13 +27,18 @@ public class ServiceTests
     }
 
     [Fact]
-    public void InstallWritesANewIdentity_AndUninstallRemovesServiceAndSettings() => InTempMachine(_ =>
+    public void InstallWritesANewIdentity_AndUninstallRemovesServiceAndSettings() => InTempMachine(dir =>
     {
+        var userPath = AppConfig.UserPath;
+        AppConfig.UserPath = Path.Combine(dir, "kullanici.json");
+        new AppConfig { UpdateUrl = "http://127.0.0.1:7001/surum.json" }.Save(AppConfig.UserPath);
         var first = Installer.Install(" 127.0.0.1:7000 ");
+        AppConfig.UserPath = userPath;
         var second = Installer.Install("127.0.0.1:7000");
         var config = ServiceIdentity.TryRead();
         Assert.True(ServiceIdentity.IsInstalled());
         Assert.Equal("127.0.0.1:7000", config!.RelayUrl);
+        Assert.Equal("http://127.0.0.1:7001/surum.json", config.UpdateUrl);
         Assert.Equal((second.SessionId, second.Password), (config.SessionId, config.Password));
         Assert.NotEqual(first.SessionId, second.SessionId);
 
