@@ -40,6 +40,8 @@ public sealed partial class ViewerClient
     public bool RemotePermanentInstall { get; private set; }
     public bool RemoteAllowsRun { get; private set; }
     public Version? PeerVersion { get; private set; }
+    /// <summary>False once the link has ended, closed by either side.</summary>
+    public bool IsOpen => _link.IsOpen;
 
     /// <summary>Reaches the support server and asks for the host registered under the ID; a refusal throws with its reason.</summary>
     public static async Task<ViewerClient> ConnectAsync(string relayUrl, string sessionId, string password, CancellationToken ct)
@@ -65,6 +67,7 @@ public sealed partial class ViewerClient
 
     public async Task RunAsync(CancellationToken ct)
     {
+        using var _ = _link;
         while (await _link.ReceiveAsync(ct).ConfigureAwait(false) is { } frame)
         {
             if (!HandleCore(frame.Type, frame.Payload) && !HandleFiles(frame.Type, frame.Payload))
