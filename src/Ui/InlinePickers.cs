@@ -18,6 +18,7 @@ namespace RemoteDesktop.App.Ui;
 internal abstract class DropField : Control
 {
     private ToolStripDropDown? _popup;
+    private ToolStripDropDown? _spent;
     private long _closedAt;
     private bool _hover;
 
@@ -188,14 +189,18 @@ internal abstract class DropField : Control
             // reopen it.
             _closedAt = Environment.TickCount64;
             Invalidate();
-            // Disposal is posted rather than done here, so the drop-down is not torn down while
-            // its own Closed event is still running.
-            BeginInvoke(popup.Dispose);
+            // The list or calendar is disposed, posted so it is not torn down inside its own pick.
+            // The drop-down is kept: Mono's input handling holds a closed one until a click beside
+            // it, Escape or the next drop-down, and reads it on each key and click till then. It
+            // goes when the next one opens or the field does.
+            BeginInvoke(host.Dispose);
+            _spent = popup;
         };
 
         _popup = popup;
         // Shown just under the field, with a gap of 2 px times Scale.
         popup.Show(this, new Point(0, Height + (int)(2 * Scale)));
+        _spent?.Dispose();
         // Focus goes to the list or calendar so its arrow, Enter and Escape keys work at once.
         body.Focus();
         Invalidate();
@@ -204,7 +209,10 @@ internal abstract class DropField : Control
     protected override void Dispose(bool disposing)
     {
         if (disposing)
+        {
             _popup?.Close();
+            _spent?.Dispose();
+        }
         base.Dispose(disposing);
     }
 }

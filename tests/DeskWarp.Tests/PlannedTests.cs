@@ -1,5 +1,7 @@
 using System.IO;
+using RemoteDesktop.App.Ui;
 using RemoteDesktop.Core.Config;
+using RemoteDesktop.Core.Input;
 using RemoteDesktop.Core.Meeting;
 
 namespace DeskWarp.Tests;
@@ -133,5 +135,41 @@ public class PlannedTests
         Assert.Equal(plan.ToPlan(), loaded.ToPlan());
         Assert.NotEqual("", loaded.GetKey());
         Assert.Equal(plan.Uid, loaded.Uid);
+    }
+    [Fact]
+    public void AKeyAfterAValuePickedWithTheMouseLeavesTheDialogOpen()
+    {
+        var (form, field) = TestUi.Run(() =>
+        {
+            var choice = new ChoiceField { Items = { "15 min", "30 min" }, SelectedIndex = 0, Bounds = new Rectangle(10, 10, 150, 30) };
+            var dialog = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(500, 200, 300, 200), TopMost = true };
+            dialog.Controls.Add(choice);
+            return (dialog, choice);
+        });
+        void Click(Point at)
+        {
+            InputInjector.Mouse(MouseAction.Down, MouseButton.Left, at, 0);
+            InputInjector.Mouse(MouseAction.Up, MouseButton.Left, at, 0);
+            Thread.Sleep(400);
+        }
+        var driving = Task.Run(() =>
+        {
+            try
+            {
+                Thread.Sleep(500);
+                var at = TestUi.Run(() => field.PointToScreen(new Point(20, 15)));
+                Click(at);
+                Click(at + new Size(0, 63));   // the second row of the list shown 2 px under the field
+                InputInjector.Key(0x58, true, false);
+                InputInjector.Key(0x58, false, false);
+                Thread.Sleep(400);
+                return TestUi.Run(() => form.Visible);
+            }
+            finally { form.BeginInvoke(form.Close); }
+        });
+        Assert.Null(Record.Exception(() => TestUi.Run(() => form.ShowDialog())));
+        Assert.True(driving.Result);
+        Assert.Equal(1, TestUi.Run(() => field.SelectedIndex));
+        TestUi.Run(form.Dispose);
     }
 }
