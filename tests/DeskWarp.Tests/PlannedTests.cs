@@ -136,6 +136,7 @@ public class PlannedTests
         Assert.NotEqual("", loaded.GetKey());
         Assert.Equal(plan.Uid, loaded.Uid);
     }
+
     [Fact]
     public void AKeyAfterAValuePickedWithTheMouseLeavesTheDialogOpen()
     {
