@@ -105,6 +105,25 @@ public class FilesTests
         Array.ForEach([staging, folder], f => Directory.Delete(f, true));
     }
 
+    [Fact]
+    public async Task ADownloadEndsOnlyAfterItsLastProgressReachesTheWindowThread()
+    {
+        var (host, client, _) = await ConnectAsync();
+        using var _ = host;
+        var folder = NewFolder();
+        File.WriteAllBytes(Path.Combine(folder, "a.bin"), new byte[100_000]);
+        var seen = await TestUi.Run(async () =>
+        {
+            var reported = 0L;
+            var download = client.DownloadAsync(Path.Combine(folder, "a.bin"), Path.Combine(folder, "b.bin"), new Progress<long>(n => reported = n), CancellationToken.None);
+            Thread.Sleep(1000); // the window thread is busy while the download ends
+            await download;
+            return reported;
+        });
+        Assert.Equal(100_000, seen);
+        Directory.Delete(folder, true);
+    }
+
     /// <summary>Reports on the calling thread, unlike Progress, so the last value is known when the call returns.</summary>
     private sealed class SyncProgress(Action<long> report) : IProgress<long>
     {

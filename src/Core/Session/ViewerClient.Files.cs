@@ -167,7 +167,10 @@ namespace RemoteDesktop.Core.Session
                 {
                     file.Write(data, 0, data.Length);
                     progress?.Report(received += data.Length);
-                }).ConfigureAwait(false);
+                });
+                // Progress<T> posts reports to the caller's context; ending there, behind them, lets
+                // the last report arrive before the download completes.
+                await Task.Yield();
             }
             catch
             {
