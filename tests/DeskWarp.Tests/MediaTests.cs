@@ -91,6 +91,11 @@ public class MediaTests
             TestUi.Run(() => Clipboard.SetDataObject(new DataObject("PNG", new MemoryStream(blue)), true));
             Assert.Equal(blue, await image);
 
+            var file = Path.GetTempFileName();
+            var offered = Next<ViewerClient.RemoteClipboardFiles>(f => client.RemoteFilesCopied += f);
+            TestUi.Run(() => Clipboard.SetFileDropList([file]));
+            Assert.Equal(file, Assert.Single((await offered).Entries).FullPath);
+
             client.SendVoiceState(true);
             await Task.Delay(500);
             var packet = Enumerable.Range(0, 640).Select(i => (byte)i).ToArray();

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -31,7 +32,9 @@ internal sealed class ClipboardBridge : IDisposable
         try
         {
             var data = Clipboard.GetDataObject();
-            if (data?.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } files)
+            // Mono gives the file list as a StringCollection when it was set as one (SetFileDropList).
+            var drop = data?.GetData(DataFormats.FileDrop);
+            if ((drop as string[] ?? (drop as StringCollection)?.Cast<string>().ToArray()) is { Length: > 0 } files)
                 (key, report) = ("F" + string.Join("\n", files), () => FilesCopied?.Invoke(files));
             else if (data?.GetData(DataFormats.UnicodeText) is string { Length: > 0 } text)
                 (key, report) = ("T" + text, () => TextCopied?.Invoke(text));
