@@ -73,7 +73,18 @@ internal sealed class ClipboardBridge : IDisposable
         return "I" + Convert.ToBase64String(md5.ComputeHash(png));
     }
 
-    public void SetText(string text) => Write("T" + text, () => Clipboard.SetText(text));
+    /// <summary>
+    /// Writes the text without the "System.String" format that Clipboard.SetText adds: Mono reads that
+    /// format as serialized from then on, so text that another program offers under every format (as
+    /// xclip does) would make each later read throw.
+    /// </summary>
+    public void SetText(string text) => Write("T" + text, () =>
+    {
+        var data = new DataObject();
+        data.SetData(DataFormats.UnicodeText, false, text);
+        data.SetData(DataFormats.Text, false, text);
+        Clipboard.SetDataObject(data, true);
+    });
 
     public void SetImage(byte[] png) => Write(Key(png), () =>
     {
