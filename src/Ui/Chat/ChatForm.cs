@@ -58,7 +58,7 @@ internal sealed class ChatForm : Form
             _camera.Text = _camera.Checked ? Texts.CameraOn : Texts.CameraOff;
             CameraToggled?.Invoke(_camera.Checked);
         };
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(4, 4, 4, 0) };
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(4, 4, 4, 0) };
         bar.Controls.AddRange([_microphone, _camera, _peerVoice]);
 
         Controls.AddRange([_log, _video, bar, entry]);
