@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -31,7 +32,9 @@ internal sealed class ClipboardBridge : IDisposable
         try
         {
             var data = Clipboard.GetDataObject();
-            if (data?.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } files)
+            // Mono gives the file list as a StringCollection when it was set as one (SetFileDropList).
+            var drop = data?.GetData(DataFormats.FileDrop);
+            if ((drop as string[] ?? (drop as StringCollection)?.Cast<string>().ToArray()) is { Length: > 0 } files)
                 (key, report) = ("F" + string.Join("\n", files), () => FilesCopied?.Invoke(files));
             else if (data?.GetData(DataFormats.UnicodeText) is string { Length: > 0 } text)
                 (key, report) = ("T" + text, () => TextCopied?.Invoke(text));
@@ -70,7 +73,18 @@ internal sealed class ClipboardBridge : IDisposable
         return "I" + Convert.ToBase64String(md5.ComputeHash(png));
     }
 
-    public void SetText(string text) => Write("T" + text, () => Clipboard.SetText(text));
+    /// <summary>
+    /// Writes the text without the "System.String" format that Clipboard.SetText adds: Mono reads that
+    /// format as serialized from then on, so text that another program offers under every format (as
+    /// xclip does) would make each later read throw.
+    /// </summary>
+    public void SetText(string text) => Write("T" + text, () =>
+    {
+        var data = new DataObject();
+        data.SetData(DataFormats.UnicodeText, false, text);
+        data.SetData(DataFormats.Text, false, text);
+        Clipboard.SetDataObject(data, true);
+    });
 
     public void SetImage(byte[] png) => Write(Key(png), () =>
     {
