@@ -192,7 +192,7 @@ internal abstract class DropField : Control
             // The list or calendar is disposed, posted so it is not torn down inside its own pick.
             // The drop-down is kept: Mono's input handling holds a closed one until a click beside
             // it, Escape or the next drop-down, and reads it on each key and click till then. It
-            // goes when the next one opens or the field does.
+            // goes when the next one opens; one the field leaves behind is left to the collector.
             BeginInvoke(host.Dispose);
             _spent = popup;
         };
@@ -209,10 +209,7 @@ internal abstract class DropField : Control
     protected override void Dispose(bool disposing)
     {
         if (disposing)
-        {
             _popup?.Close();
-            _spent?.Dispose();
-        }
         base.Dispose(disposing);
     }
 }

@@ -153,12 +153,13 @@ public class PlannedTests
             InputInjector.Mouse(MouseAction.Up, MouseButton.Left, at, 0);
             Thread.Sleep(400);
         }
+        var at = Point.Empty;
         var driving = Task.Run(() =>
         {
             try
             {
                 Thread.Sleep(500);
-                var at = TestUi.Run(() => field.PointToScreen(new Point(20, 15)));
+                at = TestUi.Run(() => field.PointToScreen(new Point(20, 15)));
                 Click(at);
                 Click(at + new Size(0, 63));   // the second row of the list shown 2 px under the field
                 InputInjector.Key(0x58, true, false);
@@ -172,5 +173,14 @@ public class PlannedTests
         Assert.True(driving.Result);
         Assert.Equal(1, TestUi.Run(() => field.SelectedIndex));
         TestUi.Run(form.Dispose);
+        // A click in the next window after the dialog is gone leaves the window thread answering.
+        var next = TestUi.Run(() =>
+        {
+            var window = new Form { StartPosition = FormStartPosition.Manual, Bounds = form.Bounds, TopMost = true };
+            window.Show();
+            return window;
+        });
+        Click(at);
+        Assert.True(Task.Run(() => TestUi.Run(next.Close)).Wait(5000));
     }
 }
