@@ -1,4 +1,5 @@
 using System.IO;
+using RemoteDesktop.App.Ui.Remote;
 using RemoteDesktop.Core.App;
 using RemoteDesktop.Core.Config;
 using RemoteDesktop.Core.Files;
@@ -102,6 +103,50 @@ public class FilesTests
         config.AllowFiles = false;
         var refused = await client.ListAsync(Path.GetTempPath(), CancellationToken.None);
         Assert.Equal((false, Texts.FilesNotAllowed), (refused.Ok, refused.Error));
+        Array.ForEach([staging, folder], f => Directory.Delete(f, true));
+    }
+
+    [Fact]
+    public async Task StopInTheFileWindowEndsASendAndRunBeforeTheRunIsAsked_AndTheNextOneIsAsked()
+    {
+        var (host, client, config) = await ConnectAsync();
+        using var _ = host;
+        await Until(() => client.RemoteAllowsRun);
+        config.AllowRun = false;
+        var folder = NewFolder();
+        File.WriteAllBytes(Path.Combine(folder, "big.bin"), new byte[1 << 20]);
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var stop = true;
+        var (form, buttons) = TestUi.Run(() =>
+        {
+            var f = new FileTransferForm(client);
+            f.Show();
+            All(f).OfType<TextBox>().First().Text = folder;
+            var b = All(f).OfType<Button>().ToList();
+            b.First(x => x.Text == Texts.Refresh).PerformClick();
+            All(f).OfType<ListView>().First().Items.Cast<ListViewItem>().Single(i => i.Text == "big.bin").Selected = true;
+            return (f, b);
+        });
+        var run = buttons.Single(b => b.Text == Texts.SendAndRun);
+        // Stop is pressed as soon as the window is busy with the send, before the upload ends.
+        run.EnabledChanged += (_, _) => { if (!run.Enabled && stop) form.BeginInvoke(buttons.Single(b => b.Text == Texts.Stop).PerformClick); };
+        async Task<List<string>> SendAndRun()
+        {
+            TestUi.Run(() =>
+            {
+                form.BeginInvoke(() => Application.OpenForms.OfType<Form>().Last().AcceptButton.PerformClick());
+                run.PerformClick();
+            });
+            await Until(() => TestUi.Run(() => run.Enabled));
+            return TestUi.Run(() => All(form).OfType<ListBox>().Single().Items.Cast<string>().ToList());
+        }
+        var log = await SendAndRun();
+        Assert.Contains(log, line => line.EndsWith(Texts.SendAndRunSending("big.bin")));
+        Assert.DoesNotContain(log, line => line.EndsWith(Texts.SendAndRunAsking));
+        stop = false;
+        Assert.Contains(await SendAndRun(), line => line.EndsWith(Texts.SendAndRunAsking));
+        TestUi.Run(form.Close);
+        var staging = await client.GetRemoteFolderAsync(ViewerClient.RemoteFolder.Temp, CancellationToken.None);
         Array.ForEach([staging, folder], f => Directory.Delete(f, true));
     }
 

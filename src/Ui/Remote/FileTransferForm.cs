@@ -416,14 +416,16 @@ internal sealed class FileTransferForm : Form
             _busy = true;
             SetBusy(true);
             AppendLog(Texts.SendAndRunSending(name));
+            // A fresh source, as for a transfer, so Stop and form closing cancel this upload too.
+            _transferCts?.Dispose();
+            _transferCts = new CancellationTokenSource();
             var folder = await _client.GetRemoteFolderAsync(
-                ViewerClient.RemoteFolder.Temp, CancellationToken.None);
+                ViewerClient.RemoteFolder.Temp, _transferCts.Token);
             var info = new FileInfo(source);
             // The SHA-256 of the local file and its length go with the run request. The run
             // request names the file only by its name, not by the temp path it was uploaded to.
             var hash = await HesaplaAsync(source);
-            using var cts = new CancellationTokenSource();
-            await _client.UploadAsync(source, Path.Combine(folder, name), null, cts.Token);
+            await _client.UploadAsync(source, Path.Combine(folder, name), null, _transferCts.Token);
             AppendLog(Texts.SendAndRunAsking);
             _client.RequestRun(name, arguments, hash, info.Length);
         }
