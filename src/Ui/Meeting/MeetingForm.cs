@@ -1114,8 +1114,8 @@ internal sealed class MeetingForm : Form
         // The bars come back when leaving full screen. The side panel does not, and stays hidden
         // until it is opened again.
         _topBar!.Visible = _bottomBar!.Visible = !_fullscreen;
-        // Alongside the picture would defeat it entirely.
-        _grid.Visible = !_fullscreen;
+        // Alongside the picture would defeat it entirely, and an ended meeting shows no tiles.
+        _grid.Visible = !_fullscreen && !_ended;
         if (_fullscreen)
         {
             _side.Visible = false;
@@ -1277,6 +1277,7 @@ internal sealed class MeetingForm : Form
         }
         menu.Items.Add(read);
         menu.Items.Add(speak);
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         menu.Show(_captionLanguage, new Point(0, 0), ToolStripDropDownDirection.AboveRight);
     }
 
