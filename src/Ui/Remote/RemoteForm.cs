@@ -710,7 +710,7 @@ internal sealed class RemoteForm : Form
             : Texts.PeerOutdatedManual);
     }
 
-    private void AppendNotice(string text) => _statusInfo.Text = text;
+    private void AppendNotice(string text) => _statusInfo.Text += "  ·  " + text;
 
     private void OnRateChanged(RateState state)
     {
