@@ -1,4 +1,6 @@
+using RemoteDesktop.App.Ui.Meeting;
 using RemoteDesktop.Core.Config;
+using RemoteDesktop.Core.Input;
 using RemoteDesktop.Core.Meeting;
 
 namespace DeskWarp.Tests;
@@ -101,5 +103,79 @@ public sealed class MeetingTests
 
         Assert.Equal(2, await Within(warning.Task));
         Assert.Equal("LIMIT", await Within(ended.Task));
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    /// <summary>An organizer's session and a participant's meeting window admitted to its meeting.</summary>
+    private static async Task<(MeetingSession Host, MeetingForm Form)> JoinWindowAsync()
+    {
+        var url = new RelayFixture().Url;
+        var host = await Start(url);
+        host.Knock += knock => host.Admit(knock.Slot);
+        var form = TestUi.Run(() => { MeetingForm.Join(null, new AppConfig { RelayUrl = url }, host.MeetingId, host.Password, "Mehmet"); return MeetingForm.Current!; });
+        await Until(() => host.Members.Count == 2);
+        return (host, form);
+    }
+
+    [Fact]
+    public async Task A_participant_in_full_screen_is_told_the_recording_stopped_and_loses_its_label()
+    {
+        var (host, form) = await JoinWindowAsync();
+        try
+        {
+            Label? Shown(string text) => TestUi.Run(() => All(form).OfType<Label>().FirstOrDefault(l => l.Text == text));
+            void DoubleClickTheScreen()
+            {
+                var at = TestUi.Run(() => All(form).OfType<ScreenView>().Single().PointToScreen(new Point(100, 100)));
+                for (var i = 0; i < 2; i++)
+                {
+                    InputInjector.Mouse(MouseAction.Down, MouseButton.Left, at, 0);
+                    InputInjector.Mouse(MouseAction.Up, MouseButton.Left, at, 0);
+                }
+            }
+            host.SetRecording(true);
+            await Until(() => Shown(Texts.MeetingBeingRecorded) is { Visible: true });
+            var label = Shown(Texts.MeetingBeingRecorded)!;
+            host.SetScreen(true);
+            await Until(() => TestUi.Run(() => All(form).OfType<ScreenView>().Single().Visible));
+            DoubleClickTheScreen();
+            await Until(() => TestUi.Run(() => !label.Parent.Visible));
+
+            host.SetRecording(false);
+            await Until(() => Shown(Texts.MeetingRecordStoppedByHost) is not null);
+            DoubleClickTheScreen();
+            await Until(() => TestUi.Run(() => label.Parent.Visible));
+            Assert.False(TestUi.Run(() => label.Visible));
+        }
+        finally
+        {
+            TestUi.Run(form.Close);
+            await host.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task A_screen_picked_after_the_meeting_ended_is_not_shared()
+    {
+        var (host, form) = await JoinWindowAsync();
+        try
+        {
+            var share = TestUi.Run(() => All(form).OfType<Button>().Single(b => b.Text == Texts.MeetingShareScreen));
+            var labels = new List<string>();
+            TestUi.Run(() => share.TextChanged += (_, _) => labels.Add(share.Text));
+            TestUi.Run(() => form.BeginInvoke(share.PerformClick));
+            await Until(() => TestUi.Run(() => Application.OpenForms.OfType<SharePicker>().Any()));
+            await host.DisposeAsync();
+            await Until(() => TestUi.Run(() => All(form).OfType<Label>().Any(l => l.Text == Texts.MeetingEndedHost && l.Visible)));
+            TestUi.Run(() => Application.OpenForms.OfType<SharePicker>().Single().AcceptButton.PerformClick());
+            await Until(() => TestUi.Run(() => !Application.OpenForms.OfType<SharePicker>().Any()));
+            await Task.Delay(500); // the click handler goes on once the picker's own message loop has ended
+            Assert.DoesNotContain(Texts.MeetingShareStop, TestUi.Run(() => labels.ToList()));
+        }
+        finally
+        {
+            TestUi.Run(form.Close);
+        }
     }
 }

@@ -120,6 +120,7 @@ internal sealed class MeetingForm : Form
     private DateTime? _deadlineUtc;
     private bool _cameraOn;
     private bool _ended;
+    private bool _recordedByHost;
     private bool _echoWarned;
     private int _unreadChat;
 
@@ -953,8 +954,8 @@ internal sealed class MeetingForm : Form
 
     private void StartSharing(ShareTarget target)
     {
-        // Checked again, since permission can be taken while the picker is open.
-        if (_session is null || _share is null || !Can(MeetingPermission.Screen))
+        // Checked again, since permission can be taken, or the meeting end, while the picker is open.
+        if (_session is null || _share is null || !Can(MeetingPermission.Screen) || _ended)
         {
             return;
         }
@@ -2102,10 +2103,12 @@ internal sealed class MeetingForm : Form
     {
         // The organizer both switches it and hears it, so the confirmation they
         // already saw in the button is not said again here.
-        if (_session is null || _session.IsOrganizer || _recordLabel.Visible == on)
+        // Kept apart from the label, whose Visible reads false while full screen hides the top bar.
+        if (_session is null || _session.IsOrganizer || _recordedByHost == on)
         {
             return;
         }
+        _recordedByHost = on;
         _recordLabel.Text = Texts.MeetingBeingRecorded;
         _recordLabel.Visible = on;
         LayoutTop(_recordLabel.Parent!);
