@@ -115,16 +115,15 @@ public class FilesTests
         config.AllowRun = false;
         var folder = NewFolder();
         File.WriteAllBytes(Path.Combine(folder, "big.bin"), new byte[1 << 20]);
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
         var stop = true;
         var (form, buttons) = TestUi.Run(() =>
         {
             var f = new FileTransferForm(client);
             f.Show();
-            All(f).OfType<TextBox>().First().Text = folder;
-            var b = All(f).OfType<Button>().ToList();
+            TestUi.All(f).OfType<TextBox>().First().Text = folder;
+            var b = TestUi.All(f).OfType<Button>().ToList();
             b.First(x => x.Text == Texts.Refresh).PerformClick();
-            All(f).OfType<ListView>().First().Items.Cast<ListViewItem>().Single(i => i.Text == "big.bin").Selected = true;
+            TestUi.All(f).OfType<ListView>().First().Items.Cast<ListViewItem>().Single(i => i.Text == "big.bin").Selected = true;
             return (f, b);
         });
         var run = buttons.Single(b => b.Text == Texts.SendAndRun);
@@ -138,7 +137,7 @@ public class FilesTests
                 run.PerformClick();
             });
             await Until(() => TestUi.Run(() => run.Enabled));
-            return TestUi.Run(() => All(form).OfType<ListBox>().Single().Items.Cast<string>().ToList());
+            return TestUi.Run(() => TestUi.All(form).OfType<ListBox>().Single().Items.Cast<string>().ToList());
         }
         var log = await SendAndRun();
         Assert.Contains(log, line => line.EndsWith(Texts.SendAndRunSending("big.bin")));

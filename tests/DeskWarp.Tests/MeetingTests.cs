@@ -105,8 +105,6 @@ public sealed class MeetingTests
         Assert.Equal("LIMIT", await Within(ended.Task));
     }
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-
     /// <summary>An organizer's session and a participant's meeting window admitted to its meeting.</summary>
     private static async Task<(MeetingSession Host, MeetingForm Form)> JoinWindowAsync()
     {
@@ -124,10 +122,10 @@ public sealed class MeetingTests
         var (host, form) = await JoinWindowAsync();
         try
         {
-            Label? Shown(string text) => TestUi.Run(() => All(form).OfType<Label>().FirstOrDefault(l => l.Text == text));
+            Label? Shown(string text) => TestUi.Run(() => TestUi.All(form).OfType<Label>().FirstOrDefault(l => l.Text == text));
             void DoubleClickTheScreen()
             {
-                var at = TestUi.Run(() => All(form).OfType<ScreenView>().Single().PointToScreen(new Point(100, 100)));
+                var at = TestUi.Run(() => TestUi.All(form).OfType<ScreenView>().Single().PointToScreen(new Point(100, 100)));
                 for (var i = 0; i < 2; i++)
                 {
                     InputInjector.Mouse(MouseAction.Down, MouseButton.Left, at, 0);
@@ -138,7 +136,7 @@ public sealed class MeetingTests
             await Until(() => Shown(Texts.MeetingBeingRecorded) is { Visible: true });
             var label = Shown(Texts.MeetingBeingRecorded)!;
             host.SetScreen(true);
-            await Until(() => TestUi.Run(() => All(form).OfType<ScreenView>().Single().Visible));
+            await Until(() => TestUi.Run(() => TestUi.All(form).OfType<ScreenView>().Single().Visible));
             DoubleClickTheScreen();
             await Until(() => TestUi.Run(() => !label.Parent.Visible));
 
@@ -161,13 +159,13 @@ public sealed class MeetingTests
         var (host, form) = await JoinWindowAsync();
         try
         {
-            var share = TestUi.Run(() => All(form).OfType<Button>().Single(b => b.Text == Texts.MeetingShareScreen));
+            var share = TestUi.Run(() => TestUi.All(form).OfType<Button>().Single(b => b.Text == Texts.MeetingShareScreen));
             var labels = new List<string>();
             TestUi.Run(() => share.TextChanged += (_, _) => labels.Add(share.Text));
             TestUi.Run(() => form.BeginInvoke(share.PerformClick));
             await Until(() => TestUi.Run(() => Application.OpenForms.OfType<SharePicker>().Any()));
             await host.DisposeAsync();
-            await Until(() => TestUi.Run(() => All(form).OfType<Label>().Any(l => l.Text == Texts.MeetingEndedHost && l.Visible)));
+            await Until(() => TestUi.Run(() => TestUi.All(form).OfType<Label>().Any(l => l.Text == Texts.MeetingEndedHost && l.Visible)));
             TestUi.Run(() => Application.OpenForms.OfType<SharePicker>().Single().AcceptButton.PerformClick());
             await Until(() => TestUi.Run(() => !Application.OpenForms.OfType<SharePicker>().Any()));
             await Task.Delay(500); // the click handler goes on once the picker's own message loop has ended

@@ -82,4 +82,7 @@ public static class TestUi
     public static T Run<T>(Func<T> work) => (T)Control.Invoke(work);
 
     public static void Run(Action work) => Control.Invoke(work);
+
+    /// <summary>Every control under the given one, each before its children.</summary>
+    public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 }
