@@ -53,16 +53,16 @@ internal sealed class MeetingReminderForm : Form
         };
 
         // Each button closes the reminder before acting.
-        var start45 = UiTheme.PrimaryButton(Texts.MeetingReminderStart);
+        var startNow = UiTheme.PrimaryButton(Texts.MeetingReminderStart);
         // The button's own height keeps it 16 pixels above the bottom edge.
-        start45.SetBounds(16, ClientSize.Height - start45.Height - 16, 180, start45.Height);
-        start45.Click += (_, _) => { Close(); start(); };
+        startNow.SetBounds(16, ClientSize.Height - startNow.Height - 16, 180, startNow.Height);
+        startNow.Click += (_, _) => { Close(); start(); };
         var dismiss = UiTheme.SecondaryButton(Texts.MeetingReminderDismiss);
         dismiss.SetBounds(
-            ClientSize.Width - 116, start45.Top, 100, dismiss.Height);
+            ClientSize.Width - 116, startNow.Top, 100, dismiss.Height);
         dismiss.Click += (_, _) => Close();
 
-        Controls.AddRange(new Control[] { body, when, start45, dismiss });
+        Controls.AddRange(new Control[] { body, when, startNow, dismiss });
         // Escape runs the dismiss click, but only once the user has focused the reminder.
         CancelButton = dismiss;
 
