@@ -101,7 +101,7 @@ public static class Texts
     public static string UpdateSuggestedByPeer => Get();
 
     // Remote session
-    public static string Connecting2 => Get();
+    public static string Connecting => Get();
     public static string ConnectedStatus(string formattedId, string resolution) => Format(formattedId, resolution);
     public static string ConnectionLost(string message) => Format(message);
     public static string DisconnectedWithReason(string reason) => Format(reason);

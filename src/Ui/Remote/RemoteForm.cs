@@ -210,7 +210,7 @@ internal sealed class RemoteForm : Form
         ]);
 
         _statusBar = UiTheme.ApplyDark(new StatusStrip { SizingGrip = false });
-        _statusInfo = new ToolStripStatusLabel(Texts.Connecting2)
+        _statusInfo = new ToolStripStatusLabel(Texts.Connecting)
         {
             Spring = true,
             TextAlign = ContentAlignment.MiddleLeft,
