@@ -740,7 +740,7 @@ internal sealed class RemoteForm : Form
         }
         else if (_rate.Level > 0)
         {
-            parts.Add(Texts.RateReduced((int)_rate.Level));
+            parts.Add(Texts.RateReduced(_rate.Level));
         }
         // The scale percentage appears only when fit-to-window actually shrinks the picture below
         // 100.
@@ -860,10 +860,7 @@ internal sealed class RemoteForm : Form
         _voice = new VoiceController(window, _client.SendVoice, _client.SendVoiceState,
             Ui, () => _client.PeerVersion);
         _video?.Dispose();
-        _video = new VideoController(_client.SendVideo, on =>
-        {
-            _client.SendVideoState(on);
-        }, message => Ui(() =>
+        _video = new VideoController(_client.SendVideo, _client.SendVideoState, message => Ui(() =>
         {
             window.ResetCamera();
             ShowNotice(message);
