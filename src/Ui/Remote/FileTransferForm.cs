@@ -424,7 +424,7 @@ internal sealed class FileTransferForm : Form
             var info = new FileInfo(source);
             // The SHA-256 of the local file and its length go with the run request. The run
             // request names the file only by its name, not by the temp path it was uploaded to.
-            var hash = await HesaplaAsync(source);
+            var hash = await HashFileAsync(source);
             await _client.UploadAsync(source, Path.Combine(folder, name), null, _transferCts.Token);
             AppendLog(Texts.SendAndRunAsking);
             _client.RequestRun(name, arguments, hash, info.Length);
@@ -440,7 +440,7 @@ internal sealed class FileTransferForm : Form
         }
     }
 
-    private static async Task<string> HesaplaAsync(string path)
+    private static async Task<string> HashFileAsync(string path)
     {
         // FileShare.Read lets other readers keep the file open while it is hashed.
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -599,8 +599,8 @@ internal sealed class FileTransferForm : Form
         _progress.Value = 0;
         AppendLog(Texts.TransferSummary(queue.Count.ToString(), FileService.HumanSize(totalBytes)));
         // Rows are written once here, in queue order, so row N of the queue list matches queue[N]
-        // and Durum can address rows by index.
-        KuyrugaYaz(queue);
+        // and SetQueueState can address rows by index.
+        FillQueue(queue);
         foreach (var item in queue)
         {
             if (ct.IsCancellationRequested)
@@ -612,8 +612,8 @@ internal sealed class FileTransferForm : Form
             var itemBase = completedBytes;
             // Each earlier item raised exactly one of done or failed, so their sum is this item's
             // row index. A cancelled item leaves the loop, so the count never drifts.
-            var sira = done + failed;
-            Durum(sira, Texts.QueueActive);
+            var index = done + failed;
+            SetQueueState(index, Texts.QueueActive);
             // Progress<T> posts to the context it was created on. Since this runs on the UI
             // thread, the callback can touch controls directly.
             var progress = new Progress<long>(sent =>
@@ -632,7 +632,7 @@ internal sealed class FileTransferForm : Form
                 // zero.
                 if (item.Size > 0)
                 {
-                    Durum(sira, $"{Texts.QueueActive} %{Math.Clamp(sent * 100 / item.Size, 0, 100)}");
+                    SetQueueState(index, $"{Texts.QueueActive} %{Math.Clamp(sent * 100 / item.Size, 0, 100)}");
                 }
             });
             try
@@ -653,21 +653,21 @@ internal sealed class FileTransferForm : Form
                     await _client.DownloadAsync(item.Source, item.Destination, progress, ct);
                 }
                 done++;
-                Durum(sira, Texts.QueueDone);
+                SetQueueState(index, Texts.QueueDone);
                 var verb = upload ? "Gonderildi ->" : "Alindi <-";
                 TransferLog.Append($"{verb} {Path.GetFileName(item.Source)} " +
                     $"({FileService.HumanSize(item.Size)})  [{item.Destination}]");
             }
             catch (OperationCanceledException)
             {
-                Durum(sira, Texts.QueueCancelled);
+                SetQueueState(index, Texts.QueueCancelled);
                 AppendLog(Texts.TransferStopped);
                 break;
             }
             catch (Exception ex)
             {
                 failed++;
-                Durum(sira, Texts.QueueFailed);
+                SetQueueState(index, Texts.QueueFailed);
                 AppendLog(Texts.ItemFailed(Path.GetFileName(item.Source), ex.Message));
             }
             // Failed items are counted as completed bytes too, so the bar still ends at 100 when
@@ -687,7 +687,7 @@ internal sealed class FileTransferForm : Form
         AppendLog(_progressLabel.Text);
     }
 
-    private void KuyrugaYaz(IReadOnlyList<TransferItem> queue)
+    private void FillQueue(IReadOnlyList<TransferItem> queue)
     {
         _queue.BeginUpdate();
         _queue.Items.Clear();
@@ -705,23 +705,23 @@ internal sealed class FileTransferForm : Form
     /// Repeated progress ticks often carry the same text. Returning early avoids rewriting and
     /// scrolling the row on each one.
     /// </summary>
-    private void Durum(int sira, string durum)
+    private void SetQueueState(int index, string state)
     {
         // Out-of-range indexes are ignored, so a stale index cannot throw.
-        if (sira < 0 || sira >= _queue.Items.Count)
+        if (index < 0 || index >= _queue.Items.Count)
         {
             return;
         }
-        var row = _queue.Items[sira];
+        var row = _queue.Items[index];
         if (row.SubItems.Count < 3)
         {
             return;
         }
-        if (row.SubItems[2].Text == durum)
+        if (row.SubItems[2].Text == state)
         {
             return;
         }
-        row.SubItems[2].Text = durum;
+        row.SubItems[2].Text = state;
         row.EnsureVisible();
     }
 
@@ -1144,7 +1144,7 @@ internal sealed class FileTransferForm : Form
             // being passed on.
             paths = Clipboard.ContainsFileDropList()
                 ? Clipboard.GetFileDropList().Cast<string>()
-                    .Where(x => x is not null).Select(x => x).ToArray()
+                    .Where(x => x is not null).ToArray()
                 : Array.Empty<string>();
         }
         catch (Exception ex)
