@@ -125,7 +125,7 @@ internal sealed class CalendarView : Control
             // Comparing the month alone suffices: the grid spans under two months' worth of
             // neighbours, so no cell from the same month of another year can appear.
             bool inMonth = day.Month == _month.Month;
-            Color color = !inRange ? Color.FromArgb(0x3A, 0x40, 0x4A)
+            Color color = !inRange ? UiTheme.Border
                                    : inMonth ? UiTheme.Text : UiTheme.TextMuted;
 
             // The selected day wins over hover and focus fills, and its number switches to the

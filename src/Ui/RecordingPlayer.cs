@@ -61,7 +61,8 @@ internal sealed class RecordingPlayer : Panel
             Maximum = 1000,
         };
         // The track bar runs 0..1000 as per-mille of the length. At length 2:00, value 250 seeks
-        // to 0:30.
+        // to 0:30. Scroll fires only on user moves, so the Value update inside SeekTo does not
+        // re-enter here.
         _seek.Scroll += (_, _) =>
             SeekTo(TimeSpan.FromMilliseconds(_length.TotalMilliseconds * _seek.Value / 1000.0));
         _time = new Label
@@ -90,8 +91,6 @@ internal sealed class RecordingPlayer : Panel
             BorderStyle = BorderStyle.FixedSingle,
             IntegralHeight = false,
         };
-        // Scroll fires only on user moves, so the Value update inside SeekTo does not re-enter
-        // here.
         _events.SelectedIndexChanged += (_, _) =>
         {
             if (_events.SelectedIndex >= 0 && _events.SelectedIndex < _log.Count)
@@ -123,12 +122,12 @@ internal sealed class RecordingPlayer : Panel
         int frameW = 0, frameH = 0;
         foreach ((TimeSpan offset, byte type, byte[] payload) in reader.Read())
         {
-            if (type == 200) // event
+            if (type == SessionRecorder.EventRecord)
             {
                 _log.Add(new RecordedEvent(offset, Encoding.UTF8.GetString(payload)));
                 continue;
             }
-            if (type == 10) // info
+            if (type == MessageType.ScreenInfo)
             {
                 try
                 {
@@ -141,7 +140,7 @@ internal sealed class RecordingPlayer : Panel
                 catch { /* older format without a size */ }
                 continue;
             }
-            if (type == 11) // patches
+            if (type == MessageType.Frame)
                 _frames.Add((offset, payload));
         }
         // A file with only events or info records counts as empty.

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using RemoteDesktop.Core.Capture;
+using RemoteDesktop.Core.Ui;
 
 namespace RemoteDesktop.Core.Meeting;
 
@@ -183,7 +184,7 @@ public sealed class RecordingCanvas : IDisposable
     {
         var frame = new Bitmap(Width, Height);
         using var g = Graphics.FromImage(frame);
-        g.Clear(Color.FromArgb(0x1E, 0x21, 0x27));
+        g.Clear(UiTheme.Background);
         g.InterpolationMode = InterpolationMode.Bilinear;
         if (_presenter() is { } presenter && Draw(g, _screens, presenter, new Rectangle(0, 0, Width, Height)))
             return frame;
@@ -195,7 +196,7 @@ public sealed class RecordingCanvas : IDisposable
         {
             var person = people[i];
             var tile = new Rectangle(i % columns * size.Width + 4, i / columns * size.Height + 4, size.Width - 8, size.Height - 8);
-            using (var back = new SolidBrush(Color.FromArgb(0x30, 0x35, 0x3D)))
+            using (var back = new SolidBrush(UiTheme.SurfaceRaised))
                 g.FillRectangle(back, tile);
             if (!person.Camera || !Draw(g, _cameras, person.Slot, tile))
                 TextRenderer.DrawText(g, person.Name.Length > 0 ? person.Name.Substring(0, 1).ToUpperInvariant() : "?",
@@ -203,7 +204,7 @@ public sealed class RecordingCanvas : IDisposable
             var label = new Rectangle(tile.X, tile.Bottom - 30, tile.Width, 30);
             using (var shade = new SolidBrush(Color.FromArgb(160, 0, 0, 0)))
                 g.FillRectangle(shade, label);
-            using (var mic = new SolidBrush(person.Microphone ? Color.FromArgb(0x3F, 0xB9, 0x6B) : Color.FromArgb(0xE0, 0x4F, 0x4F)))
+            using (var mic = new SolidBrush(person.Microphone ? UiTheme.Success : UiTheme.Danger))
                 g.FillEllipse(mic, label.X + 8, label.Y + 9, 12, 12);
             label.Inflate(-14, 0);
             label.Offset(14, 0);
