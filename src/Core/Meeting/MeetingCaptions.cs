@@ -84,7 +84,7 @@ public sealed class MeetingCaptions : IAsyncDisposable
     }
 
     /// <summary>Drops speech not yet sent.</summary>
-    public void Flush()
+    public void Discard()
     {
         lock (_buffer)
             _buffer.Clear();

@@ -860,7 +860,7 @@ internal sealed class MeetingForm : Form
         {
             // What was said before it cut out may still be in the buffer;
             // once the microphone is off it must not be recognized later.
-            _captions?.Flush();
+            _captions?.Discard();
         }
         // The room is told even when the state did not change, so the server matches the local
         // state.
