@@ -142,7 +142,7 @@ internal sealed class TrayIcon : IDisposable
         // valid.
         if (!Credentials.IsValidSessionId(_sessionId)) return;
         // Clipboard errors are ignored, and nothing is copied.
-        try { System.Windows.Forms.Clipboard.SetText(_sessionId); } catch { }
+        try { Clipboard.SetText(_sessionId); } catch { }
     }
 
     private void RefreshServiceItems()
@@ -155,8 +155,7 @@ internal sealed class TrayIcon : IDisposable
         _restartService.Visible = installed;
         if (!installed) return;
 
-        var status = ServiceControl.GetStatus();
-        var running = status == ServiceControllerStatus.Running;
+        var running = ServiceControl.GetStatus() == ServiceControllerStatus.Running;
         _startService.Enabled = !running;
         _stopService.Enabled = running;
         // Restart is offered whether or not the service is running.
@@ -200,12 +199,12 @@ internal sealed class TrayIcon : IDisposable
     {
         try
         {
-            var runtime = AppConfig.Load(AppConfig.UserPath);
+            var config = AppConfig.Load(AppConfig.UserPath);
             // If the stored language is already the chosen one, nothing is saved or relabelled.
-            if (string.Equals(runtime.Language, code, StringComparison.OrdinalIgnoreCase)) return;
+            if (string.Equals(config.Language, code, StringComparison.OrdinalIgnoreCase)) return;
 
-            runtime.Language = code;
-            runtime.Save(AppConfig.UserPath);
+            config.Language = code;
+            config.Save(AppConfig.UserPath);
         }
         catch (Exception ex)
         {

@@ -33,7 +33,7 @@ internal static class SelfUpdate
             current = new Version(0, 0, 0);
 
         // An equal or older published version offers nothing.
-        if (info!.Version <= current)
+        if (info.Version <= current)
             return null;
 
         // An update is forced only when the running version is below a stated Minimum. A null

@@ -288,8 +288,7 @@ public sealed partial class SupportHost : IDisposable
             viewer.Size = area.Size;
             viewer.Hashes = new int[columns * rows];
             viewer.KeyFrame = true;
-            var info = W().Int(area.Width).Int(area.Height).ToArray();
-            Send(viewer, ScreenInfo, info);
+            Send(viewer, ScreenInfo, W().Int(area.Width).Int(area.Height).ToArray());
         }
 
         var hashes = TileHashes(shot, columns, rows);

@@ -116,7 +116,7 @@ public sealed partial class ViewerClient
                 FrameUpdated?.Invoke(dirty);
                 break;
             case Hello:
-                var version = Version.TryParse(r.Text(), out var v) ? v : Protocol.Capabilities.Unknown;
+                var version = Version.TryParse(r.Text(), out var v) ? v : Capabilities.Unknown;
                 (RemoteElevated, RemotePermanentInstall, RemoteAllowsRun) = (r.Bool(), r.Bool(), r.Bool());
                 PeerVersion = version;
                 PeerVersionReceived?.Invoke(version);

@@ -74,12 +74,11 @@ internal sealed class PlanMeetingForm : Form
 
         // A new plan starts at the next half hour; an existing one shows its
         // current occurrence, or its stored start when there is none.
-        DateTime showStart = _isNew
+        DateTime local = _isNew
             ? NextHalfHour(DateTime.Now)
             : TimeZoneInfo.ConvertTimeFromUtc(
                 DateTime.SpecifyKind(_meeting.Current(DateTime.UtcNow) ?? _meeting.StartUtc, DateTimeKind.Utc),
                 TimeZoneInfo.Local);
-        DateTime local = showStart;
         // Converted the same way as the save path does it, so an untouched date and time compare
         // equal to startUtc and count as unchanged.
         _shownStartUtc = MeetingSchedule.ToUtc(local, TimeZoneInfo.Local);
