@@ -438,7 +438,7 @@ internal sealed class MeetingForm : Form
                 // _joinId is non-null here, since this is only reached when joining. A missing
                 // password is sent as an empty string.
                 return await MeetingSession.JoinAsync(_relayUrl, _joinId!, _joinPassword ?? string.Empty, _name, _licenseKey,
-                                                      onWaiting: () => this.Ui(
+                                                      onWaiting: () => Ui(
                                                           () => _overlay.Text = Texts.MeetingWaitingApproval),
                                                       token: _connecting.Token);
             }
@@ -658,11 +658,6 @@ internal sealed class MeetingForm : Form
         }
         var members = _session.Members;
         var present = members.Select(m => m.Slot).ToHashSet();
-        // Shown to the rest of the room as it is, for the same reason the
-        // knock's name is — not holding it to the grammar someone set up for
-        // ordinary participant names on the server, which this came past.
-        string MemberName(MeetingMember m) => m.Name;
-
         // Copied to a list first, because the dictionary is changed inside the loop.
         foreach (var slot in _tiles.Keys.Where(slot => !present.Contains(slot)).ToList())
         {
@@ -697,7 +692,10 @@ internal sealed class MeetingForm : Form
                 _tiles[member.Slot] = tile;
                 _grid.Controls.Add(tile);
             }
-            var memberName = MemberName(member);
+            // Shown to the rest of the room as it is, for the same reason the
+            // knock's name is — not holding it to the grammar someone set up for
+            // ordinary participant names on the server, which this came past.
+            var memberName = member.Name;
             tile.DisplayName = me ? Texts.MeetingYou(memberName) : memberName;
             tile.Microphone = me ? _microphoneOn : member.Microphone;
             tile.Hand = member.Hand;
@@ -1221,7 +1219,7 @@ internal sealed class MeetingForm : Form
 
     private void ShowCaption(int slot, string text)
     {
-        if (_session is not { CaptionsOn: true } session)
+        if (_session is not { CaptionsOn: true })
         {
             return;
         }
@@ -1446,7 +1444,7 @@ internal sealed class MeetingForm : Form
     private static BackgroundEffect LoadPicture(string path, int width, int height)
     {
         // The bitmap is disposed once the effect is built, so the file is not kept locked.
-        using var bitmap = new System.Drawing.Bitmap(path);
+        using var bitmap = new Bitmap(path);
         return BackgroundEffect.Picture(bitmap, width, height);
     }
 
@@ -2202,8 +2200,8 @@ internal sealed class MeetingForm : Form
         var now = _session.PermissionsOf(_session.MySlot);
         // Bit differences between the old and new sets. For example, from Microphone|Camera to
         // Camera alone, taken is Microphone and given is empty.
-        var taken = (MeetingPermission)(_myPermissions & ~now);
-        var given = (MeetingPermission)(now & ~_myPermissions);
+        var taken = _myPermissions & ~now;
+        var given = now & ~_myPermissions;
         _myPermissions = now;
         // Anything taken away is switched off, and said so.
         if ((taken & MeetingPermission.Microphone) != 0)
@@ -2372,18 +2370,18 @@ internal sealed class MeetingForm : Form
             button.Click += (_, _) => click();
             buttons.Controls.Add(button);
         }
-        var name_label = new Label
+        var nameLabel = new Label
         {
             Text = name, AutoSize = false, AutoEllipsis = true, Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false,
         };
         if (detail is null)
         {
-            row.Controls.Add(name_label);
+            row.Controls.Add(nameLabel);
             row.Controls.Add(buttons);
             return row;
         }
-        var detail_label = new Label
+        var detailLabel = new Label
         {
             Text = detail, Font = UiTheme.Caption, ForeColor = UiTheme.TextMuted,
             AutoSize = false, AutoEllipsis = true, Dock = DockStyle.Fill,
@@ -2392,13 +2390,13 @@ internal sealed class MeetingForm : Form
         };
         // Two lines of text need the row to be taller than one — without
         // it the name and the note stacked on each other over the buttons.
-        name_label.Dock = DockStyle.Top;
-        name_label.Height = 20;
-        name_label.TextAlign = ContentAlignment.BottomLeft;
+        nameLabel.Dock = DockStyle.Top;
+        nameLabel.Height = 20;
+        nameLabel.TextAlign = ContentAlignment.BottomLeft;
         if (actions.Length == 0)
         {
-            row.Controls.Add(detail_label);
-            row.Controls.Add(name_label);
+            row.Controls.Add(detailLabel);
+            row.Controls.Add(nameLabel);
             return row;
         }
         // 58 instead of 40, to fit the name line above the note and buttons.
@@ -2407,11 +2405,11 @@ internal sealed class MeetingForm : Form
         // The note and the buttons share a panel under the name rather than
         // docking name and note against each other, which left the note with
         // no height and cut its second line in half.
-        var text_panel = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Surface };
-        text_panel.Controls.Add(detail_label);
-        text_panel.Controls.Add(buttons);
-        row.Controls.Add(text_panel);
-        row.Controls.Add(name_label);
+        var textPanel = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Surface };
+        textPanel.Controls.Add(detailLabel);
+        textPanel.Controls.Add(buttons);
+        row.Controls.Add(textPanel);
+        row.Controls.Add(nameLabel);
         return row;
     }
 
