@@ -72,10 +72,10 @@ internal sealed partial class MainForm
             using var form = new PlanMeetingForm(_plans, m);
             if (form.ShowDialog(this) != DialogResult.OK || form.Result is not { } result)
                 return;
-            status.Text = result.Name;
+            status.Text = result.Line;
             // Set when the server mailed nothing: the invitation has to go out by hand.
-            if (result.Started)
-                MessageBox.Show(this, result.Name + "\n\n" + PlannedMeetings.InvitationText(m ?? _config.PlannedMeetings.Last(), DateTime.UtcNow),
+            if (result.UseMail)
+                MessageBox.Show(this, result.Line + "\n\n" + PlannedMeetings.InvitationText(m ?? _config.PlannedMeetings.Last(), DateTime.UtcNow),
                     Texts.MeetingPlannedTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

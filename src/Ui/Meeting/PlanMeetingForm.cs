@@ -29,9 +29,9 @@ internal sealed class PlanMeetingForm : Form
     private readonly Label _error;
     private readonly Button _save;
 
-    /// <summary>Filled on a successful save: the meeting's name and whether it
-    /// started right away.</summary>
-    public (string Name, bool Started)? Result { get; private set; }
+    /// <summary>Filled on a successful save: the status line and whether the
+    /// invitation has to go out by hand.</summary>
+    public (string Line, bool UseMail)? Result { get; private set; }
 
     public PlanMeetingForm(PlannedMeetings plans, PlannedMeeting? meeting)
     {
