@@ -104,7 +104,7 @@ internal sealed partial class MainForm
             var remote = new RemoteForm(client, id, _operatorName, _config);
             remote.RestartPending += (sessionId, _) => Task.Delay(3000).ContinueWith(_ => Ui(() => _ = ConnectAsync(sessionId, password)));
             // Mono ignores Close while a message box is up; a link that ended meanwhile closes the window once the box is gone.
-            remote.EnabledChanged += (_, _) => { if (remote.Enabled && !client.IsOpen) remote.BeginInvoke(new Action(remote.Close)); };
+            remote.EnabledChanged += (_, _) => { if (remote.Enabled && !client.IsOpen) remote.BeginInvoke(remote.Close); };
             remote.RecordingFinished += (path, size) => MessageBox.Show(this, Texts.RecordingSaved(path, size), "DeskWarp");
             remote.Show();
         }

@@ -142,7 +142,7 @@ internal sealed class RemoteForm : Form
             ToolTipText = Texts.SmoothScalingTip,
         };
         // The status line is refreshed because it lists SmoothTooSlow while smoothing is on.
-        _screen.SmoothingDropped += () => BeginInvoke(new Action(UpdateStatusLine));
+        _screen.SmoothingDropped += () => BeginInvoke(UpdateStatusLine);
         _smoothButton.CheckedChanged += (_, _) =>
         {
             _screen.SmoothRequested = _smoothButton.Checked;
