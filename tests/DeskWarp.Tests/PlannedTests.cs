@@ -118,10 +118,10 @@ public class PlannedTests
         Assert.Equal((0, false), await client.SendAsync(Request("", "k1", "a@x.org"), default));
         Assert.Empty(Mails(outbox));
 
-        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        port.Start();
-        var url = "127.0.0.1:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port;
-        port.Stop();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var url = "127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         Assert.Equal("NETWORK", (await Assert.ThrowsAsync<MeetingInviteException>(() => new MeetingInviteClient(url).RequestCodeAsync("a@x.org", "en"))).Code);
     }
 

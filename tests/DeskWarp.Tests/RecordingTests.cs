@@ -38,7 +38,7 @@ public sealed class RecordingTests : IDisposable
         using (var reader = RecordingReader.Open(path)!)
         {
             Assert.Equal(header, reader.Header);
-            Assert.Equal(new byte[] { 10, 11, 200 }, reader.Read().Select(r => r.Type));
+            Assert.Equal(new[] { MessageType.ScreenInfo, MessageType.Frame, SessionRecorder.EventRecord }, reader.Read().Select(r => r.Type));
         }
         using var player = TestUi.Run(() => new RecordingPlayer());
         Assert.Null(TestUi.Run(() => player.Load(path)));
@@ -61,7 +61,7 @@ public sealed class RecordingTests : IDisposable
         var frames = 0;
         client.FrameUpdated += _ => frames++;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var run = client.RunAsync(cts.Token);
+        _ = client.RunAsync(cts.Token);
         client.SendIdentity("Operatör");
         while (frames == 0)
             await Task.Delay(100, cts.Token);
